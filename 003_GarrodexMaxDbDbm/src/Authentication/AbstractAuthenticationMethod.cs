@@ -1,0 +1,15 @@
+namespace Garrodex.MaxDb.Dbm.Authentication
+{
+    using Garrodex.MaxDb.Dbm.DataStructures;
+
+    internal abstract class AbstractAuthenticationMethod
+    {
+        public abstract string MethodName { get; }
+
+        public abstract byte[] GetInitialData();
+
+        public abstract byte[] Evaluate(DataRecordRow paramDataPartVariable);
+
+        public abstract byte[] GetFinalData(string paramString, bool paramBoolean);
+    }
+}

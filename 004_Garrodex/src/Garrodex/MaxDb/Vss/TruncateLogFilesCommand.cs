@@ -1,0 +1,10 @@
+#nullable enable
+
+namespace Garrodex.MaxDb.Vss;
+
+/// <summary>
+///     Truncates the log files.
+/// </summary>
+public class TruncateLogFilesCommand : SessionCommand
+{
+}
