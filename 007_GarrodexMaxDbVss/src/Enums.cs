@@ -11,6 +11,7 @@ public enum ConfigSet
     VSS,
     Veeam,
     AzureBackup,
+    common,
 }
 
 public enum CopyBackupDataVolumeBehaviour

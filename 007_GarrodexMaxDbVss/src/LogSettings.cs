@@ -5,7 +5,7 @@ namespace Garrodex.MaxDb.Vss;
 /// <summary>
 /// Log backup options for the writer, bound from the LogSettings section.
 /// </summary>
-public class LogSettings
+public class LogSettings : ILogSettings
 {
     [Option]
     public string? MediaName { get; set; }

@@ -7,5 +7,6 @@ public enum MaxBackApp
 {
     VssWriter,
     LogViewer,
-    Watchdog
+    Watchdog,
+    common
 }

@@ -5,7 +5,7 @@ namespace Garrodex.MaxDb.Vss;
 /// <summary>
 /// Options for session logging, bound from the "SessionLogging" section.
 /// </summary>
-public class SessionLogSettings
+public class SessionLogSettings : ISessionLogSettings
 {
     [Option]
     public bool Enabled { get; set; }

@@ -8,7 +8,7 @@ namespace Garrodex.MaxDb.Vss;
 /// Root of the writer settings. Several properties are bound under key names that differ from the
 /// property name, so renaming a property does not change the key in JSON or configuration.
 /// </summary>
-public class WriterSettings
+public class WriterSettings : IWriterSettings
 {
     /// <summary>
     /// Has no Option attribute and is left out of the dump.
@@ -68,6 +68,10 @@ public class WriterSettings
     [JsonPropertyName("FreeSpaceMonitor")]
     [ConfigurationKeyName("FreeSpaceMonitor")]
     public FreeSpaceMonitorSettings? FreeSpaceMonitorSettings { get; set; }
+
+    ILogSettings? IWriterSettings.LogSettings => LogSettings;
+
+    ISessionLogSettings? IWriterSettings.SessionLogSettings => SessionLogSettings;
 
     /// <summary>
     /// Top-level values take one dot. Nested sections are written at depth 2 under their header

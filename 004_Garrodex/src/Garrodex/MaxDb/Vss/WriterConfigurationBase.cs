@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Garrodex.Vss.Abstractions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.Json;
 using Microsoft.Extensions.Logging;

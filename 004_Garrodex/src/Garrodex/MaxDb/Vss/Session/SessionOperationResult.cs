@@ -8,5 +8,7 @@ namespace Garrodex.MaxDb.Vss.Session
         Completed = 0,
         CompletedWithWarnings = 1,
         Failed = 2,
+        Aborted = 3,
+        Null = 4,
     }
 }

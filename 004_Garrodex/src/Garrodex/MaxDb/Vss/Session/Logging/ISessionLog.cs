@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using Microsoft.Extensions.Logging;
+using Common.Logging;
 
 namespace Garrodex.MaxDb.Vss.Session.Logging
 {
@@ -38,7 +38,7 @@ namespace Garrodex.MaxDb.Vss.Session.Logging
         /// <summary>
         /// Opens a nested operation that becomes CurrentOperation until it is disposed.
         /// </summary>
-        public ISessionLogOperation EnterOperation(ILogger log, string message, object? data = null);
+        public ISessionLogOperation EnterOperation(ILog log, string message, object? data = null);
 
         public void SetReadyForSnapshot();
         public void SetPostSnapshot();

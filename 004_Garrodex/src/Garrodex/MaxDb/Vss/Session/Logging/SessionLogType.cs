@@ -5,7 +5,7 @@ namespace Garrodex.MaxDb.Vss.Session.Logging
     /// </summary>
     public enum SessionLogType
     {
-        BackupLog = 0,
-        RestoreLog = 1,
+        Backup = 0,
+        Restore = 1,
     }
 }
