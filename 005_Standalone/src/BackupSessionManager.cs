@@ -21,7 +21,7 @@ internal sealed class BackupSessionManager : IVssBackupSessionManager
 
     public IVssBackupSession CreateSession(Guid sessionId)
     {
-        var session = new VssBackupSession(_logFactory.CreateSessionLog(SessionLogType.Backup, sessionId));
+        var session = new VssBackupSession(sessionId, _logFactory.CreateSessionLog(SessionLogType.Backup, sessionId));
         // Dictionary.Add throws on a duplicate id, so a session id cannot be created twice while
         // still registered.
         _sessions.Add(sessionId, session);
@@ -36,11 +36,14 @@ internal sealed class BackupSessionManager : IVssBackupSessionManager
         return _sessions[sessionId];
     }
 
-    public void RemoveSession(Guid sessionId)
+    public IVssBackupSession GetRequiredSession(Guid sessionId) =>
+        GetSession(sessionId) ?? throw new InvalidOperationException($"No backup session {sessionId}");
+
+    public async ValueTask RemoveSession(Guid sessionId)
     {
         // The indexer throws KeyNotFoundException for an unknown id, so removal requires an
         // existing session.
-        _sessions[sessionId].Dispose();
+        await _sessions[sessionId].DisposeAsync();
         _sessions.Remove(sessionId);
     }
 }

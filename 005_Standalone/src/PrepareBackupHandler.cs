@@ -10,7 +10,6 @@ using Garrodex.MaxDb.Vss.Configuration;
 using Garrodex.MaxDb.Vss.Session;
 using Garrodex.MaxDb.Vss.Session.Logging;
 using Garrodex.Vss;
-using Garrodex.Vss.Primitives;
 
 /// <summary>
 /// Readies a shadow-copy session: it records the settings, reads the run directory and volumes from
@@ -49,7 +48,7 @@ internal sealed class PrepareBackupHandler : IAsyncCommandHandler<PrepareBackupC
             {
                 // The settings are copied into the session here so that later phases use these
                 // values even if the configuration changes mid-backup.
-                session.State = VssBackupSessionState.Preparing;
+                session.State = VssBackupSessionState.BackupStarted;
                 session.DatabaseName = _configurationService.DatabaseName;
                 session.ComponentMode = command.Writer.AreComponentsSelected();
                 session.CopyBackupDataVolumeBehaviour =
@@ -163,7 +162,7 @@ internal sealed class PrepareBackupHandler : IAsyncCommandHandler<PrepareBackupC
 
                     // only run the vss common backup, if data volume backup is required
                     if (session.BackupType == VssBackupType.Copy &&
-                        session.CopyBackupDataVolumeBehaviour == CopyBackupDataVolumeBehaviour.Omit)
+                        session.CopyBackupDataVolumeBehaviour == CopyBackupDataVolumeBehaviour.DisableBackup)
                     {
                         log.Debug("Omitting data backup");
                         session.DataVolumeBackup = false;
@@ -203,7 +202,7 @@ internal sealed class PrepareBackupHandler : IAsyncCommandHandler<PrepareBackupC
                         }
                         else if (session.BackupType == VssBackupType.Copy &&
                                  session.CopyBackupAutoRecoveryBehaviour ==
-                                 CopyBackupAutoRecoveryBehaviour.OverwriteExisting)
+                                 CopyBackupAutoRecoveryBehaviour.Enabled)
                         {
                             session.Log.CurrentOperation.AddInformation(
                                 "Auto recovery of database instances on restoring backups is enabled!");

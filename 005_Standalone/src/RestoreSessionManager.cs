@@ -20,7 +20,7 @@ internal sealed class RestoreSessionManager : IVssRestoreSessionManager
 
     public IVssRestoreSession CreateSession(Guid sessionId)
     {
-        var session = new VssRestoreSession(_logFactory.CreateSessionLog(SessionLogType.Restore, sessionId));
+        var session = new VssRestoreSession(sessionId, _logFactory.CreateSessionLog(SessionLogType.Restore, sessionId));
         // Throws on a duplicate id; the handler creates the session at the start of every restore
         // command.
         _sessions.Add(sessionId, session);
@@ -34,6 +34,9 @@ internal sealed class RestoreSessionManager : IVssRestoreSessionManager
             ? _sessions[sessionId] 
             : null;
     }
+
+    public IVssRestoreSession GetRequiredSession(Guid sessionId) =>
+        GetSession(sessionId) ?? throw new InvalidOperationException($"No restore session {sessionId}");
 
     public void RemoveSession(Guid sessionId)
     {

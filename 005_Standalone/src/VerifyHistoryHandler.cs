@@ -15,7 +15,7 @@ internal sealed class VerifyHistoryHandler : IAsyncCommandHandler<VerifyHistoryC
     public VerifyHistoryHandler(ILogManager logManager, IVssBackupSessionManager backupSessionManager)
     {
         _backupSessionManager = backupSessionManager;
-        _log = logManager.GetLogger<VssVolumeMounter>();
+        _log = logManager.GetLogger<VerifyHistoryHandler>();
     }
 
     public async Task HandleAsync(VerifyHistoryCommand command)

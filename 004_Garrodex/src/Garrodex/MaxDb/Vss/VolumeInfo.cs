@@ -1,3 +1,6 @@
+using Common.Logging;
+using Newtonsoft.Json;
+
 namespace Garrodex.MaxDb.Vss;
 
 /// <summary>
@@ -30,6 +33,21 @@ public class DataVolumesBackupMetaData
     public DataVolumesBackupOptions Options { get; set; } = new();
     public string? SDBOperatorsSid { get; set; }
     public string? ServiceAccountSid { get; set; }
+
+    /// <summary>
+    ///     Reads the metadata a backup left; with a root path, relative volume paths resolve against it.
+    /// </summary>
+    public static DataVolumesBackupMetaData FromJson(ILog log, string json, IFileSystemService fileSystemService,
+        IWriterConfigurationService configurationService, string? rootPath = null)
+    {
+        var metaData = JsonConvert.DeserializeObject<DataVolumesBackupMetaData>(json)
+                       ?? throw new FormatException("The backup metadata is empty.");
+        foreach (var volume in metaData.Volumes.Where(v => rootPath != null && !Path.IsPathRooted(v.Path)))
+            volume.Path = Path.Combine(rootPath!, volume.Path);
+
+        log.Debug($"Backup metadata of database {metaData.DatabaseName} with {metaData.Volumes.Length} data volumes");
+        return metaData;
+    }
 }
 
 public class DataVolumesBackupOptions

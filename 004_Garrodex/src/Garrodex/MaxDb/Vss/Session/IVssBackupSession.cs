@@ -16,7 +16,7 @@ namespace Garrodex.MaxDb.Vss.Session
         /// Unique identifier of this session.
         /// </summary>
         Guid SessionId { get; }
-        string DatabaseName { get; }
+        string DatabaseName { get; set; }
         WriterSettings WriterSettings { get; }
         /// <summary>
         /// Settable so that the workflow can move the session through VssBackupSessionState as the

@@ -1,4 +1,3 @@
-using Sellalor.MaxDb.Vss.Standalone;
 using Garrodex.Maxdb.Vss.Standalone.Sandbox;
 using Garrodex.MaxDb.Vss;
 using Garrodex.MaxDb.Vss.Session;
