@@ -1,0 +1,7 @@
+namespace Garrodex.MaxDb.Dbm.Sessions
+{
+    public interface IDbAdminSessionFactory<T>
+    {
+        T CreateSession();
+    }
+}
