@@ -79,6 +79,7 @@ public class DbmState
                     return Ok();
                 case "PAUSE_OFF":
                 case "UTIL_CONNECT":
+                case "UTIL_RELEASE":
                     return Ok();
                 case "AUTOLOG_CONFIG" when Arg(1) == "MEDIA" && w.Length >= 3:
                     return AutologConfig(w[2]);
