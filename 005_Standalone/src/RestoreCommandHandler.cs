@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Common.Logging;
 using Garrodex.MaxDb.Vss;
 using Garrodex.MaxDb.Vss.Session;
+using Garrodex.MaxDb.Vss.Session.Logging;
 
 internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommandHandler<UnmanagedRestoreCommand> 
 {
@@ -88,7 +89,7 @@ internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommand
                             if (firstPath != null)
                             {
                                 _log.Debug($"Restoring metadata from volume {firstPath}.");
-                                var metaDataCandidate = Path.Combine(firstPath, Constants.MetadataFileName);
+                                var metaDataCandidate = Path.Combine(Path.GetDirectoryName(firstPath)!, Constants.MetadataFileName);
                                 if (_fileSystemService.FileExists(metaDataCandidate))
                                 {
                                     metaDataCommand = File.ReadAllText(metaDataCandidate);
@@ -173,10 +174,12 @@ internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommand
         catch (Exception ex)
         {
             // Exceptions are logged to the session rather than rethrown, so the log is always
-            // closed below.
-            session?.Log.CurrentOperation?.AddError(ex.Message);
+            // closed below. The operations have ended here, so the error goes to the session itself.
+            session.Log.AddEntry(new SessionEventLogEntry { Type = SessionEventLogEntryType.Error, Message = ex.Message, Level = 1 });
         }
-
-        session.Log.Close();
+        finally
+        {
+            session.Log.Close();
+        }
     }
 }

@@ -36,5 +36,12 @@ public class FileSystemService : IFileSystemService
 
     public void FileDelete(string path) => File.Delete(path);
 
-    public void MoveFile(string source, string destination) => File.Move(source, destination);
+    /// <summary>
+    ///     Moves a file, creating the destination folder when it is missing.
+    /// </summary>
+    public void MoveFile(string source, string destination)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+        File.Move(source, destination);
+    }
 }

@@ -48,7 +48,12 @@ internal sealed class SessionLog(IReadOnlyList<ISessionLogWriter> writers) : ISe
 
     public void SetSubType(string subtype) => SubType = subtype;
 
-    public void AddEntry(SessionLogEntry newEntry) => AddLogEntry(newEntry);
+    public void AddEntry(SessionLogEntry newEntry)
+    {
+        AddLogEntry(newEntry);
+        if (newEntry is SessionEventLogEntry logged)
+            BubbleStatus(logged.Type == SessionEventLogEntryType.Warning, logged.Type == SessionEventLogEntryType.Error);
+    }
 
     public void Close()
     {
