@@ -121,7 +121,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
     public static class SessionPathHelper
     {
         /// <summary>
-        /// Builds the lowercased path data\db\sessions\backup-or-restore\id.json.
+        /// Builds the path data\db\sessions\backup-or-restore\id.json, lowercased on Windows.
         /// </summary>
         public static string GetSessionPath(this SessionKey sessionKey)
         {
@@ -130,19 +130,19 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
                 : "restore";
 
             return Path.Combine(GetDatabasePath(sessionKey.DatabaseName),
-                $@"{sessionType}\{sessionKey.SessionId}.json").ToLowerInvariant();
+                sessionType, $"{sessionKey.SessionId}.json").ToLowerPath();
         }
 
         public static string GetDatabasePath(string databaseName)
         {
-            return Path.Combine(GetDataPath(), $@"{databaseName}\sessions");
+            return Path.Combine(GetDataPath(), databaseName, "sessions");
         }
 
 
         public static string GetDataPath()
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                @"garrodex\MaxBack\VSSWriter");
+                "garrodex", "MaxBack", "VSSWriter");
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
         /// </summary>
         public static SessionKey GetSessionKey(string path)
         {
-            path = path.ToLowerInvariant().Replace(GetDataPath().ToLowerInvariant(), "")
+            path = path.ToLowerPath().Replace(GetDataPath().ToLowerPath(), "")
                 .TrimStart(Path.DirectorySeparatorChar);
             var parts = path.Split(Path.DirectorySeparatorChar);
             if (parts.Length!= 4)
@@ -182,6 +182,12 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
 
             return new SessionKey(parts[0], sessionType, sessionId);
         }
+
+        /// <summary>
+        /// Lower-cased on Windows, whose paths ignore case; other systems keep the case.
+        /// </summary>
+        public static string ToLowerPath(this string path) =>
+            OperatingSystem.IsWindows() ? path.ToLowerInvariant() : path;
 
     }
 }

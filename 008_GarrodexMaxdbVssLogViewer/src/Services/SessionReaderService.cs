@@ -14,12 +14,12 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
         {
             var basePath = SessionPathHelper.GetDatabasePath(databaseName);
 
-            var restore = Directory.Exists(basePath + @"\restore")
-                ? Directory.GetFiles(basePath + @"\restore").Select(x => new FileInfo(x))
+            var restore = Directory.Exists(Path.Combine(basePath, "restore"))
+                ? Directory.GetFiles(Path.Combine(basePath, "restore")).Select(x => new FileInfo(x))
                 : new FileInfo[0];
 
-            var backup = Directory.Exists(basePath + @"\backup")
-                ? Directory.GetFiles(basePath + @"\backup").Select(x => new FileInfo(x))
+            var backup = Directory.Exists(Path.Combine(basePath, "backup"))
+                ? Directory.GetFiles(Path.Combine(basePath, "backup")).Select(x => new FileInfo(x))
                 : new FileInfo[0];
 
             // The LastWriteTime ordering is overridden by the final sort; results end up grouped
@@ -57,7 +57,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
                     SessionId = badSessionLogData.SessionId,
                     SessionLogType = badSessionLogData.LogType,
                     SubType = badSessionLogData.SubType,
-                    Result = version < new Version(2, 0) ? badSessionLogData.EndTime == DateTime.MinValue ? 0 : SessionResult.Success
+                    Result = version < new Version(2, 0) ? badSessionLogData.EndTime == DateTime.MinValue ? 0 : SessionResult.Completed
                                                          : (SessionResult)badSessionLogData.Result,
                     Duration = badSessionLogData.EndTime == DateTime.MinValue ? this.SaveCalcStart(badSessionLogData.StartTime) : badSessionLogData.EndTime - badSessionLogData.StartTime,
                 };
@@ -81,7 +81,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
         public string[] GetDatabases()
         {
 
-            var diWatchedDir = new DirectoryInfo(@"C:\ProgramData\garrodex\MaxBack\VSSWriter");
+            var diWatchedDir = new DirectoryInfo(SessionPathHelper.GetDataPath());
 
             // Only folders holding a service.crt file are listed as databases.
             return diWatchedDir.GetDirectories()

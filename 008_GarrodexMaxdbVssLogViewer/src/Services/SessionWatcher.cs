@@ -29,7 +29,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
         {
             // Keys are lower-cased so that differently cased names for one database share a single
             // watcher.
-            string basePath = SessionPathHelper.GetDatabasePath(databaseName).ToLowerInvariant();
+            string basePath = SessionPathHelper.GetDatabasePath(databaseName).ToLowerPath();
 
             // A database folder that does not exist yet gets no watcher, and a later call must add
             // it.
@@ -54,7 +54,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
         private void Watcher_Event(object sender, FileSystemEventArgs e)
         {
             // Files whose path does not map to a session key are ignored.
-            SessionKey sessionKey = SessionPathHelper.GetSessionKey(e.FullPath.ToLowerInvariant());
+            SessionKey sessionKey = SessionPathHelper.GetSessionKey(e.FullPath.ToLowerPath());
 
             if (sessionKey == null) return;
 
@@ -96,7 +96,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
 
         public void StopWatchingDatabase(string databaseName)
         {
-            string basePath = SessionPathHelper.GetDatabasePath(databaseName).ToLowerInvariant();
+            string basePath = SessionPathHelper.GetDatabasePath(databaseName).ToLowerPath();
 
             if (!_watchers.ContainsKey(basePath)) return;
 
