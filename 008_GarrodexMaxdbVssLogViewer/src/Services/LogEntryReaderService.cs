@@ -57,6 +57,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
                             {
                                 e.Finisched = data.EndTime;
                                 e.Result = SessionOperationResult.Aborted;
+                                e.Running = false;
                             }
 
                             // Running operations measure up to now. For example, started 10:00:00
