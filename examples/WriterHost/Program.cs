@@ -130,15 +130,19 @@ public static class WriterHost
 
         // The session ends as the writer service ends it: its log is closed and the session removed.
         var backupSessions = container.GetInstance<IVssBackupSessionManager>();
-        var restore = container.GetInstance<IVssRestoreSessionManager>().GetSession(sessionId);
+        var restoreSessions = container.GetInstance<IVssRestoreSessionManager>();
         if (backupSessions.GetSession(sessionId) is { } session)
         {
             session.Log.Close();
             Console.WriteLine($"backup session result: {session.Log.Result}");
             await backupSessions.RemoveSession(sessionId);
         }
-        else if (restore != null)
+        else if (restoreSessions.GetSession(sessionId) is { } restore)
+        {
+            restore.Log.Close();
             Console.WriteLine($"restore session result: {restore.Log.Result}");
+            restoreSessions.RemoveSession(sessionId);
+        }
 
         var sessions = Path.Combine(container.GetInstance<IFileSystemService>().GetDataPath(db), "sessions");
         foreach (var type in new[] { "backup", "restore" })
