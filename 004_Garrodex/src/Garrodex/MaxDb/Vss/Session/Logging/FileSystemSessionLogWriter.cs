@@ -42,10 +42,11 @@ public class FileSystemSessionLogWriter(IWriterConfigurationService configuratio
 
     public ValueTask CleanupSessions(CancellationToken cancellationToken)
     {
-        if (_settings?.Enabled != true || !Directory.Exists(Path.GetDirectoryName(_path)))
+        var folder = new DirectoryInfo(Path.GetDirectoryName(_path)!);
+        if (_settings?.Enabled != true || !folder.Exists)
             return ValueTask.CompletedTask;
 
-        var files = new DirectoryInfo(Path.GetDirectoryName(_path)!).GetFiles("*.json")
+        var files = folder.GetFiles("*.json")
             .OrderByDescending(f => f.LastWriteTime).ToArray();
         foreach (var file in files.Where((f, i) =>
                      (_settings.MaxFiles > 0 && i >= _settings.MaxFiles) ||
