@@ -10,4 +10,5 @@ internal static class Constants
     public const string OperationGettingMetaData = "Getting metadata";
     public const string OperationExecutingPreCommand = "Executing pre-restore commands";
     public const string OperationCancellingSnapshotBackup = "Cancelling snapshot backup";
+    public const string OperationStartingSnapshotBackup = "Starting snapshot backup";
 }

@@ -20,8 +20,8 @@ public static class WriterHost
         usage: WriterHost --db NAME [--sandbox] [--session GUID] [--backup-type Full|Copy|...] [--components]
                           [--component NAME [--logical-path PATH] [--metadata-file FILE]]... [--metadata PATH]
                           [--completed] [--after-data] COMMAND...
-        commands: identify prepare-backup backup-log-volumes finish-snapshot-backup cancel-snapshot-backup
-                  verify-history pre-restore post-restore unmanaged-restore
+        commands: identify prepare-backup backup-log-volumes start-snapshot-backup finish-snapshot-backup
+                  cancel-snapshot-backup verify-history pre-restore post-restore unmanaged-restore
         """;
 
     public static Container BuildContainer(string databaseName, bool sandboxMode)
@@ -93,6 +93,9 @@ public static class WriterHost
                         break;
                     case "backup-log-volumes":
                         await Handle(container, new BackupLogVolumesCommand { SessionId = sessionId, RunsAfterDataBackup = afterData });
+                        break;
+                    case "start-snapshot-backup":
+                        await Handle(container, new StartSnapshotBackupCommand { SessionId = sessionId });
                         break;
                     case "finish-snapshot-backup":
                         await Handle(container, new FinishSnapshotBackupCommand { SessionId = sessionId, DatabaseBackupCompleted = completed });

@@ -110,6 +110,22 @@ public class BackupStepTests
         Assert.Contains("command pause_off", standIn.SentCommands());
     }
 
+    [Fact]
+    public async Task StartSnapshotBackupSendsTheStateQueryThroughTheController()
+    {
+        using var standIn = new StandIn();
+        var container = standIn.Container();
+        var session = await Prepare(container, true);
+
+        // The start's first command is the hidden state query, which the stand-in answers as an unknown command.
+        var error = await Assert.ThrowsAsync<DbmException>(() =>
+            Handle(container, new StartSnapshotBackupCommand { SessionId = Id }));
+
+        Assert.Equal("ERR_COMMAND", error.ErrorId);
+        Assert.Contains("command " + ResourceStrings.dp(-953498544), standIn.SentCommands());
+        Assert.Contains("Starting snapshot backup", Messages(session));
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
