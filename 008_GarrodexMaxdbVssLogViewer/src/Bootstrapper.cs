@@ -20,6 +20,8 @@ namespace Garrodex.Maxdb.Vss.LogViewer
             var container = new Container();
 
             container.Options.DefaultScopedLifestyle = new ThreadScopedLifestyle();
+            // ApplicationHost and MainWindow are built unregistered, so Verify never creates a window.
+            container.Options.ResolveUnregisteredConcreteTypes = true;
             container.RegisterInstance(arguments);
             container.RegisterSingleton<ILogEntriesReader, LogEntryReaderService>();
             container.RegisterSingleton<ISessionReader, SessionReaderService>();             
