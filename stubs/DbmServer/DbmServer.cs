@@ -73,6 +73,7 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
     private sealed class Connection(DbmServer server, NetworkStream stream, int reference)
     {
         private readonly DbmState _state = server.State;
+        private readonly Encoding _encoding = server.State.Encoding == 0 ? Encoding.Latin1 : Encoding.UTF8;
         private readonly Dictionary<string, (string Treatment, Queue<byte[]> Parts)> _replies = new();
         private int _packetSize = HeaderSize + 512, _replyLength = int.MaxValue, _nextReply;
         private bool _compression;
@@ -95,7 +96,7 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
                 _replyLength = replyLength;
             _compression = _state.Compression;
             await SendAsync(ConnectReply, refusal == null ? 0 : 1, Encoding.UTF8.GetBytes(refusal ??
-                $"COMPRESSION={(_compression ? "zlib" : "none")}\nASCII=0\nENCODING=1\n"), cancellationToken);
+                $"COMPRESSION={(_compression ? "zlib" : "none")}\nASCII=0\nENCODING={_state.Encoding}\n"), cancellationToken);
             _state.Log(refusal == null ? $"connection {reference} to {_state.Database}" : $"connection {reference} refused: {refusal}");
             if (refusal != null)
                 return;
@@ -109,7 +110,7 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
                     return;
                 }
 
-                await SendAsync(CommandReply, 0, Handle(Encoding.UTF8.GetString(data).TrimEnd('\0', ' ', '\n')), cancellationToken);
+                await SendAsync(CommandReply, 0, Handle(_encoding.GetString(data).TrimEnd('\0', ' ', '\n')), cancellationToken);
             }
         }
 
@@ -134,16 +135,16 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
                 _ => _state.Execute(command)
             };
             if (!compressed || !reply.StartsWith("OK"))
-                return Encoding.UTF8.GetBytes(reply);
+                return _encoding.GetBytes(reply);
 
-            // The whole reply, OK line included, travels in parts: deflated when it does not fit one.
-            var payload = Encoding.UTF8.GetBytes(reply);
+            // The whole reply, OK line included, travels in parts: zlib-compressed when it does not fit one.
+            var payload = _encoding.GetBytes(reply);
             var room = Math.Min(_replyLength, _packetSize - HeaderSize - 64);
             var treatment = "none";
             if (payload.Length > room)
             {
                 using var deflated = new MemoryStream();
-                using (var deflate = new DeflateStream(deflated, CompressionLevel.Optimal))
+                using (var deflate = new ZLibStream(deflated, CompressionLevel.Optimal))
                     deflate.Write(payload);
                 payload = deflated.ToArray();
                 treatment = "zlib";
@@ -155,7 +156,7 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
         }
 
         /// <summary>
-        /// OK, then the header lines: id, part length, treatment, 1 when more parts follow else 0.
+        /// OK, then the header lines: id, part length, treatment, 1 for the last part else 0.
         /// </summary>
         private byte[] NextPart(string id)
         {
@@ -164,8 +165,8 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
             var part = reply.Parts.Dequeue();
             if (reply.Parts.Count == 0)
                 _replies.Remove(id);
-            var more = reply.Parts.Count > 0 ? "1" : "0";
-            return [.. Encoding.UTF8.GetBytes($"OK\n{id}\n{part.Length}\n{reply.Treatment}\n{more}\n"), .. part];
+            var last = reply.Parts.Count > 0 ? "0" : "1";
+            return [.. Encoding.UTF8.GetBytes($"OK\n{id}\n{part.Length}\n{reply.Treatment}\n{last}\n"), .. part];
         }
 
         /// <summary>
@@ -208,11 +209,13 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
             if (_challenge is not { } challenge || words.Length < 2)
                 return LogonFailed("no challenge");
             _challenge = null;
-            var password = Encoding.UTF8.GetBytes(_state.Password.ToUpperInvariant());
+            var password = _state.Password.ToUpperInvariant();
             var sha = challenge.Method == "SCRAMSHA256";
+            // SCRAMMD5 takes a password beyond Latin-1 as big-endian UTF-16, the others always as UTF-8.
             var expected = challenge.Method == "SCRAMMD5"
-                ? Proof(false, challenge.Salts[0], password, challenge.Client, challenge.Server)
-                : Record(challenge.Salts.Select(salt => Proof(sha, salt, password, challenge.Client, challenge.Server)).ToArray());
+                ? Proof(false, challenge.Salts[0], (password.All(c => c <= 0xFF) ? Encoding.UTF8 : Encoding.BigEndianUnicode).GetBytes(password),
+                    challenge.Client, challenge.Server)
+                : Record(challenge.Salts.Select(salt => Proof(sha, salt, Encoding.UTF8.GetBytes(password), challenge.Client, challenge.Server)).ToArray());
             byte[] proof;
             try
             {

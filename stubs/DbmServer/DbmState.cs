@@ -21,6 +21,8 @@ public class DbmState
     /// <summary>Log-on methods in the server's order of preference; empty: plain USER_LOGON only.</summary>
     public List<string> AuthMethods { get; set; } = ["SCRAMSHA256", "SCRAMMD5", "SCRAMMD5V1"];
     public bool Compression { get; set; } = true;
+    /// <summary>The connect reply's ENCODING: 0 Latin-1, 1 UTF-8, for commands and replies.</summary>
+    public int Encoding { get; set; } = 1;
     public int PacketSize { get; set; } = 16384;
     public List<Volume> Volumes { get; set; } = [];
     public List<Medium> Media { get; set; } = [];

@@ -17,7 +17,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication
 
         internal static bool isIso8859_1(string str)
         {
-            return str.All(c => c <= 0xFFFD);
+            return str.All(c => c <= 0xFF);
         }
 
         protected static (string username, string password) SplitUserPassword(string logonData)

@@ -72,7 +72,7 @@ internal class CompressionCommandDecorator: IAsyncCommandWithContextHandler<DbmC
                 switch (connection.CommunicationEncoding)
                 {
                     case 0:
-                        buffer = System.Text.Encoding.GetEncoding("ISO8859_1")
+                        buffer = System.Text.Encoding.GetEncoding("ISO-8859-1")
                             .GetBytes(strCmd);
                         break;
                     default:
@@ -130,7 +130,7 @@ internal class CompressionCommandDecorator: IAsyncCommandWithContextHandler<DbmC
 
         if (splittedInputStream.GetTreatment() == "zlib")
         {
-            input = new DeflateStream(input, CompressionMode.Decompress);
+            input = new ZLibStream(input, CompressionMode.Decompress);
         }
         else if (splittedInputStream.GetTreatment().StartsWith("zlib"))
         {
@@ -142,7 +142,7 @@ internal class CompressionCommandDecorator: IAsyncCommandWithContextHandler<DbmC
                 nestings = Convert.ToInt32(splittedInputStream.GetTreatment().Substring(5, 1));
                 while (nestings-- > 0)
                 {
-                    input = new DeflateStream(input, CompressionMode.Decompress);
+                    input = new ZLibStream(input, CompressionMode.Decompress);
                 }
             }
             catch (Exception exc)
@@ -245,7 +245,7 @@ internal class CompressionCommandDecorator: IAsyncCommandWithContextHandler<DbmC
                         switch (connection.CommunicationEncoding)
                         {
                             case 0:
-                                encoding = System.Text.Encoding.GetEncoding("ISO8859_1");
+                                encoding = System.Text.Encoding.GetEncoding("ISO-8859-1");
                                 break;
                             default:
                                 encoding = System.Text.Encoding.GetEncoding("UTF-8");
@@ -300,7 +300,7 @@ internal class CompressionCommandDecorator: IAsyncCommandWithContextHandler<DbmC
                 }
 
                 var encodingStr = connection.CommunicationEncoding == 0
-                    ? "ISO8859_1"
+                    ? "ISO-8859-1"
                     : "UTF-8";
                 try
                 {

@@ -79,7 +79,7 @@ namespace Garrodex.MaxDb.Dbm.Compression
 
             var lastbuffer = replyString.Substring(pos, l - pos).Trim();
 
-            _lastbuffer = lastbuffer != "1";
+            _lastbuffer = lastbuffer == "1";
 
             l++;
             // Check reply length

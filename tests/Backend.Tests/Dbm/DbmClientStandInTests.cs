@@ -29,14 +29,15 @@ public class DbmClientStandInTests
     }
 
     [Theory]
-    [InlineData("SCRAMSHA256")]
-    [InlineData("SCRAMMD5")]
-    [InlineData("SCRAMMD5V1")]
-    [InlineData("plain")]
-    public async Task LogsOnWithEachMethodAndGetsReplies(string method)
+    [InlineData("SCRAMSHA256", "secret")]
+    [InlineData("SCRAMMD5", "secret")]
+    [InlineData("SCRAMMD5", "Σecret")]
+    [InlineData("SCRAMMD5V1", "secret")]
+    [InlineData("plain", "secret")]
+    public async Task LogsOnWithEachMethodAndGetsReplies(string method, string password)
     {
-        using var server = Start(s => s.AuthMethods = method == "plain" ? [] : [method]);
-        using var session = Session(server, "secret");
+        using var server = Start(s => (s.AuthMethods, s.Password) = (method == "plain" ? [] : [method], password));
+        using var session = Session(server, password);
 
         await session.OpenAsync();
 
@@ -71,12 +72,13 @@ public class DbmClientStandInTests
     }
 
     [Theory]
-    [InlineData(DbAdminCompression.Auto)]
-    [InlineData(DbAdminCompression.Off)]
-    public async Task ReplyLongerThanOnePacketArrivesWhole(DbAdminCompression compression)
+    [InlineData(DbAdminCompression.Auto, 1)]
+    [InlineData(DbAdminCompression.Auto, 0)]
+    [InlineData(DbAdminCompression.Off, 1)]
+    public async Task ReplyLongerThanOnePacketArrivesWhole(DbAdminCompression compression, int encoding)
     {
         var lines = Enumerable.Range(0, 200).Select(i => $"diagnostic line {i} {Guid.NewGuid()}").ToList();
-        using var server = Start(s => (s.PacketSize, s.Diagnostics) = (512, lines));
+        using var server = Start(s => (s.PacketSize, s.Diagnostics, s.Encoding) = (512, lines, encoding));
         var settings = new DbAdminClientSettings { DbName = "DB1", ServicePort = server.Port, ReplyCompression = compression };
         using var session = new DbAdminSession(new SocketDbAdminClient(settings), "DBADMIN",
             new NetworkCredential("", "Secret").SecurePassword);
