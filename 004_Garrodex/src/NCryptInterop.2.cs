@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 using System.Security;
 using Microsoft.Win32.SafeHandles;
 
+namespace Garrodex.Interop2;
+
 /// <summary>
 /// P/Invoke declarations for the CNG key storage functions; every call returns a status where zero
 /// means success.

@@ -4,6 +4,8 @@ using System.Security;
 using System.Security.Cryptography;
 using Microsoft.Win32.SafeHandles;
 
+namespace Garrodex.Interop2;
+
 internal static class NCryptNative
 {
 	/// <summary>

@@ -2,6 +2,8 @@ using System;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 
+namespace Garrodex.Interop3;
+
 /// <summary>
 /// Thin P/Invoke layer over ncrypt.dll; every import returns a raw status where 0 means success, so
 /// callers pass it to ThrowOnError.

@@ -3,6 +3,8 @@ using System.Runtime.InteropServices;
 using System.Security;
 using Microsoft.Win32.SafeHandles;
 
+namespace Garrodex.Interop2;
+
 /// <summary>
 /// P/Invoke signatures for ncrypt.dll; each entry point returns a status code where zero means
 /// success and anything else is an error.

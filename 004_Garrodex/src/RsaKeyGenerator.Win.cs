@@ -3,6 +3,8 @@ using System.Runtime.InteropServices;
 using System.Security;
 using Microsoft.Win32.SafeHandles;
 
+namespace Garrodex.RsaKeyGenerator;
+
 #nullable disable
 
 internal static class NCryptNative

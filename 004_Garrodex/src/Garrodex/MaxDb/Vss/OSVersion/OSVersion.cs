@@ -261,8 +261,8 @@ namespace Garrodex.MaxDb.Vss.OSVersion
         private static VirtualMachineType GetVirtualMachineType()
         {
             VirtualMachineType retVal = VirtualMachineType.NotDetected;
-            ManagementObjectCollection managementObjectCollection = new ManagementObjectSearcher(
-                       "Select * From Win32_ComputerSystem").Get();
+            using var searcher = new ManagementObjectSearcher("Select * From Win32_ComputerSystem");
+            using ManagementObjectCollection managementObjectCollection = searcher.Get();
             if (managementObjectCollection.Count == 0)
             {
                 return VirtualMachineType.NotDetected;

@@ -49,12 +49,12 @@ namespace Garrodex.MaxDb.Vss.Security
         /// </summary>
         private static RSACng CreateCngKey(string keyName, int keyLength = 2048)
         {
-            // The persisted key is named after the distinguished name and stored as a machine key,
-            // so creating it again with the same subject can fail if that key already exists.
+            // The persisted key is named after the distinguished name and stored as a machine key;
+            // a key left under that name by an earlier certificate of the subject is replaced.
             var cngKey = CngKey.Create(CngAlgorithm.Rsa, keyName,
                 new CngKeyCreationParameters()
                 {
-                    KeyCreationOptions = CngKeyCreationOptions.MachineKey,
+                    KeyCreationOptions = CngKeyCreationOptions.MachineKey | CngKeyCreationOptions.OverwriteExistingKey,
                     ExportPolicy = CngExportPolicies.None,
                     Parameters =
                     {
