@@ -41,8 +41,8 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
         {
             var info = await adminSession.SendCommandAsync("INFO instance").ConfigureAwait(false);
 
-            // An ONLINE instance is first put into standby, and then every path brings it online
-            // before any media is configured.
+            // An ONLINE instance is put into standby while the media are configured; every path
+            // brings it online afterwards, also when configuring fails.
             if (info.Contains("ONLINE"))
             {
                 session.Log.CurrentOperation.AddInformation("DB needs to be paused for autolog configuration", null);
@@ -50,99 +50,104 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
                 await adminSession.SendCommandAsync("db_standby").ConfigureAwait(false);
             }
 
-            await adminSession.SendCommandAsync("db_online").ConfigureAwait(false);
-
-            foreach (var config in media)
+            try
             {
-                using(session.Log.EnterOperation(_log,$"Configure backup media {config.Media}" ,new { config }))
+                foreach (var config in media)
                 {
-                    // Set only when the AUTOLOG use flag was changed, so that the finally block
-                    // sends pause_off just in that case.
-                    bool pausedDb = false;
-                    try
+                    using(session.Log.EnterOperation(_log,$"Configure backup media {config.Media}" ,new { config }))
                     {
-                        if (config.Autolog)
+                        // Set only when the AUTOLOG use flag was changed, so that the finally block
+                        // sends pause_off just in that case.
+                        bool pausedDb = false;
+                        try
                         {
-                            _log.Debug("MEDIA is a AUTOLOG configuration");
-                            var xUserSpecVersionResult = await adminSession.SendCommandAsync("x_user_spec_version").ConfigureAwait(false);
-                            // Version.Parse throws on text it cannot parse. That exception is not
-                            // a DbmException, so it leaves the loop.
-                            var xUserSpecVersion=Version.Parse(xUserSpecVersionResult);
-
-                            // The pid-lock check runs only for versions below 7.9.04.03. Newer
-                            // versions only log their version.
-                            if (xUserSpecVersion < new Version(7, 9, 04, 03))
+                            if (config.Autolog)
                             {
-                                _log.Debug(string.Format("CAUTION: Older DBM versions might have problems with data AND autolog combined.Your version: {0}",xUserSpecVersion));
-                                
-                                _log.Debug("Check if pid files are locked by other processes");
-                                var msgResult = await adminSession.SendCommandAsync("msg userdiag").ConfigureAwait(false);
-                                if (msgResult.Contains("locked by other processes"))
+                                _log.Debug("MEDIA is a AUTOLOG configuration");
+                                var xUserSpecVersionResult = await adminSession.SendCommandAsync("x_user_spec_version").ConfigureAwait(false);
+                                // Version.Parse throws on text it cannot parse. That exception is not
+                                // a DbmException, so it leaves the loop.
+                                var xUserSpecVersion=Version.Parse(xUserSpecVersionResult);
+
+                                // The pid-lock check runs only for versions below 7.9.04.03. Newer
+                                // versions only log their version.
+                                if (xUserSpecVersion < new Version(7, 9, 04, 03))
                                 {
-                                    _log.Debug("found pid locking, AUTOLOG must be disabled");
-                                    await adminSession.SendCommandAsync("MEDIar_put MYKEY USE 0").ConfigureAwait(false);
-                                    pausedDb = true;
+                                    _log.Debug(string.Format("CAUTION: Older DBM versions might have problems with data AND autolog combined.Your version: {0}",xUserSpecVersion));
+                                
+                                    _log.Debug("Check if pid files are locked by other processes");
+                                    var msgResult = await adminSession.SendCommandAsync("msg userdiag").ConfigureAwait(false);
+                                    if (msgResult.Contains("locked by other processes"))
+                                    {
+                                        _log.Debug("found pid locking, AUTOLOG must be disabled");
+                                        await adminSession.SendCommandAsync("MEDIar_put MYKEY USE 0").ConfigureAwait(false);
+                                        pausedDb = true;
+                                    }
+                                    else
+                                    {
+                                        _log.Debug("No pid locked. Can use AUTOLOG");
+                                    }
                                 }
                                 else
                                 {
-                                    _log.Debug("No pid locked. Can use AUTOLOG");
+                                    _log.Debug(string.Format("NOTE: DBM version is too new to check for autolog configuration issues. Your version: {0}",xUserSpecVersion));
                                 }
-                            }
-                            else
-                            {
-                                _log.Debug(string.Format("NOTE: DBM version is too new to check for autolog configuration issues. Your version: {0}",xUserSpecVersion));
-                            }
                            
+                            }
+
+                            // OVERWRITE is sent for every medium, whether or not it is marked Autolog.
+                            await adminSession.SendCommandAsync(
+                                    $"autolog_config MEDIA {config.Media} OVERWRITE")
+                                .ConfigureAwait(false);
+
                         }
-
-                        // OVERWRITE is sent for every medium, whether or not it is marked Autolog.
-                        await adminSession.SendCommandAsync(
-                                $"autolog_config MEDIA {config.Media} OVERWRITE")
-                            .ConfigureAwait(false);
-
-                    }
-                    catch(DbmException ex)
-                    {
-                        _log.Debug(string.Format("autolog_config failed (ex.ErrorId:{0}; ex.ErrorCode:{1}): ",ex.ErrorId , ex.ErrorCode));
-
-                        if (ex.Message.Contains("ERR_AUTOLOGINUSE"))
+                        catch(DbmException ex)
                         {
-                            _log.Info("target volume is in use by a running autolog operation - OLD snapshot detected? ignoring");
-                        }
-                        else if (ex.Message.Contains("AUTOLOG config already exists for at least one of the volumes"))
-                        {
-                            // An existing configuration is expected in differential or incremental
-                            // runs. After a data backup it suggests several data snapshots in one
-                            // session.
-                            if (command.RunsAfterDataBackup)
+                            _log.Debug(string.Format("autolog_config failed (ex.ErrorId:{0}; ex.ErrorCode:{1}): ",ex.ErrorId , ex.ErrorCode));
+
+                            if (ex.Message.Contains("ERR_AUTOLOGINUSE"))
                             {
-                                session.Log.CurrentOperation.AddWarning("it seems there are multiple Data snapshots in one session. "
-                                    +" Might be a configuration issue in ibbackup Agent setup.");
+                                _log.Info("target volume is in use by a running autolog operation - OLD snapshot detected? ignoring");
+                            }
+                            else if (ex.Message.Contains("AUTOLOG config already exists for at least one of the volumes"))
+                            {
+                                // An existing configuration is expected in differential or incremental
+                                // runs. After a data backup it suggests several data snapshots in one
+                                // session.
+                                if (command.RunsAfterDataBackup)
+                                {
+                                    session.Log.CurrentOperation.AddWarning("it seems there are multiple Data snapshots in one session. "
+                                        +" Might be a configuration issue in ibbackup Agent setup.");
                                 
+                                }
+                                else
+                                {
+                                    session.Log.CurrentOperation.AddInformation("LogVolume is already in use. "
+                                                                                +" Ignore this if you are using differential or incremental mode",null);
+                                }
+
                             }
                             else
                             {
-                                session.Log.CurrentOperation.AddInformation("LogVolume is already in use. "
-                                                                            +" Ignore this if you are using differential or incremental mode",null);
+                                throw;
                             }
-
                         }
-                        else
+                        finally
                         {
-                            throw;
-                        }
-                    }
-                    finally
-                    {
-                        // Runs even when the error is rethrown, so a pause set above is always
-                        // released.
-                        if (pausedDb)
-                        {
-                            _log.Debug("Resume db");
-                            await adminSession.SendCommandAsync("pause_off").ConfigureAwait(false);
+                            // Runs even when the error is rethrown, so a pause set above is always
+                            // released.
+                            if (pausedDb)
+                            {
+                                _log.Debug("Resume db");
+                                await adminSession.SendCommandAsync("pause_off").ConfigureAwait(false);
+                            }
                         }
                     }
                 }
+            }
+            finally
+            {
+                await adminSession.SendCommandAsync("db_online").ConfigureAwait(false);
             }
 
         }

@@ -88,9 +88,8 @@ internal sealed class PrepareBackupHandler : IAsyncCommandHandler<PrepareBackupC
                     };
                     session.LogTruncateMode = writerLogSettings.TruncateOnBackupComplete;
 
-                    // When components are selected, command.WriterComponents is read here without
-                    // a null check.
-                    if (session.ComponentMode)
+                    // When components are selected, each component carried by the command is logged.
+                    if (session.ComponentMode && command.WriterComponents != null)
                         foreach (var component in command.WriterComponents.Components)
                         {
                             if(component.BackupOptions != null)

@@ -49,9 +49,9 @@ internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommand
                     var dataPath = await dbmSession.SendCommandAsync("dbm_configget RootDirectory")
                         .ConfigureAwait(false);
 
-                    // The reply to the configuration command carries an "OK" status token that
-                    // must be stripped to leave the bare root directory.
-                    dataPath = dataPath.Replace("OK", string.Empty).Trim();
+                    // A reply that still starts with its "OK" status line has it stripped, to leave
+                    // the bare root directory.
+                    dataPath = (dataPath.StartsWith("OK\n") ? dataPath.Substring(3) : dataPath).Trim();
 
                     string metaDataFilePath = null;
 

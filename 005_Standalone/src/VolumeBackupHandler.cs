@@ -111,8 +111,9 @@ internal abstract class VolumeBackupHandler
     }
 
     /// <summary>
-    /// Returns false when the registered volume count differs from the recorded count, or when a
-    /// volume with a matching number differs in path, size or type.
+    /// Returns false when the registered volume count differs from the recorded count, when a
+    /// recorded volume number is not registered, or when a volume with a matching number differs
+    /// in path, size or type.
     /// </summary>
     protected async Task<bool> VolumesMatchAsync(IDbAdminSession adminSession, DataVolumesBackupMetaData metaData, string databaseName)
     {
@@ -128,7 +129,7 @@ internal abstract class VolumeBackupHandler
             var foundVolume = actualVolumes.FirstOrDefault(x => x.Number == volumeToCheck.Number);
             if (foundVolume == null)
             {
-                continue;
+                return false;
             }
 
             if (foundVolume.Path != volumeToCheck.Path)

@@ -24,16 +24,15 @@ internal sealed class VssIdentifyCommandHandler
 
         command.Metadata?.SetRestoreMethod(VssRestoreMethod.RESTORE_IF_CAN_REPLACE, null, VssWriterRestore.ALWAYS, false);
 
-        // File.Create returns an open FileStream that is not disposed here, so the handle stays
-        // open until finalization.
+        // File.Create returns an open FileStream, disposed at once so the empty file is not held.
         if (!File.Exists(@"F:\DEV\DB_ZCZ\DATA\DATA_000001"))
         {
-            File.Create(@"F:\DEV\DB_ZCZ\DATA\DATA_000001");
+            File.Create(@"F:\DEV\DB_ZCZ\DATA\DATA_000001").Dispose();
         }
 
         if (!File.Exists(@"F:\DEV\DB_ZCZ\LOGBACKUP\LOGBACKUP_WRIT_VSS"))
         {
-            File.Create(@"F:\DEV\DB_ZCZ\LOGBACKUP\LOGBACKUP_WRIT_VSS");
+            File.Create(@"F:\DEV\DB_ZCZ\LOGBACKUP\LOGBACKUP_WRIT_VSS").Dispose();
         }
 
         var dataFile = new FileInfo(@"F:\DEV\DB_ZCZ\DATA\DATA_000001");
@@ -71,12 +70,12 @@ internal sealed class VssIdentifyCommandHandler
 
         if (!File.Exists(@"F:\DEV\DB_ZCZ\TESTDIR\MAXFILE"))
         {
-            File.Create(@"F:\DEV\DB_ZCZ\TESTDIR\MAXFILE");
+            File.Create(@"F:\DEV\DB_ZCZ\TESTDIR\MAXFILE").Dispose();
         }
 
         if (!File.Exists(@"F:\DEV\DB_ZCZ\TESTDIR\MINFILE"))
         {
-            File.Create(@"F:\DEV\DB_ZCZ\TESTDIR\MINFILE");
+            File.Create(@"F:\DEV\DB_ZCZ\TESTDIR\MINFILE").Dispose();
         }
 
         var maxInfo = new DirectoryInfo(@"F:\DEV\DB_ZCZ\TESTDIR");

@@ -86,8 +86,8 @@ internal sealed class WriterCommandHandler : VolumeBackupHandler, IAsyncCommandH
                 using (var dbmSession = await _backupSettings.GetSessionAsync().ConfigureAwait(false))
                 {
                     var dbmState = await dbmSession.SendCommandAsync("STATE").ConfigureAwait(false);
-                    // The raw STATE reply carries an OK marker; stripping it leaves only the state
-                    // text that the volume checks compare against.
+                    // The raw STATE and START replies carry an OK marker; stripping it leaves only
+                    // the state text that the volume checks and the comparisons below look at.
                     dbmState = dbmState.Replace("OK", string.Empty).Trim();
 
                     var dataSourcesPresent = await VolumesMatchAsync(dbmSession, 
@@ -96,6 +96,7 @@ internal sealed class WriterCommandHandler : VolumeBackupHandler, IAsyncCommandH
                     bool isRecoveryRequired = !dataSourcesPresent;
 
                     var start = await dbmSession.SendCommandAsync("START").ConfigureAwait(false);
+                    start = start.Replace("OK", string.Empty).Trim();
 
                     // The volume commands run only when all three hold: the server did not answer
                     // RUNNING, the stored volumes do not match the server, and components were
@@ -116,6 +117,7 @@ internal sealed class WriterCommandHandler : VolumeBackupHandler, IAsyncCommandH
                     // START is sent a second time so the state after any reconfiguration is what
                     // gets checked.
                     var finalState = await dbmSession.SendCommandAsync("START").ConfigureAwait(false);                       
+                    finalState = finalState.Replace("OK", string.Empty).Trim();
 
                     // An OFFLINE server only raises a warning and a cache clear; the handler still
                     // completes without an exception.

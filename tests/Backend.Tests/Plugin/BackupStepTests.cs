@@ -48,6 +48,19 @@ public class BackupStepTests
     }
 
     [Fact]
+    public async Task PrepareBackupInComponentModeWithoutAComponentsObjectIsPrepared()
+    {
+        using var standIn = new StandIn();
+        var container = standIn.Container();
+
+        await Handle(container, new PrepareBackupCommand { SessionId = Id, Writer = new VssWriter { ComponentsSelected = true } });
+
+        var session = container.GetInstance<IVssBackupSessionManager>().GetRequiredSession(Id);
+        Assert.Equal(VssBackupSessionState.Prepared, session.State);
+        Assert.False(session.DataVolumeBackup);
+    }
+
+    [Fact]
     public async Task PrepareBackupFiltersMediaByNameAndACopyBackupOmitsData()
     {
         using var standIn = new StandIn();
@@ -88,7 +101,9 @@ public class BackupStepTests
 
         Assert.Equal("ONLINE", standIn.State.State);
         Assert.Equal("LOG1", standIn.State.AutologMedium);
-        Assert.Contains("command db_standby", standIn.SentCommands());
+        // the media are configured while the database is in standby
+        var sent = standIn.SentCommands();
+        Assert.InRange(sent.IndexOf("command autolog_config MEDIA LOG1"), sent.IndexOf("command db_standby") + 1, sent.IndexOf("command db_online") - 1);
         Assert.Contains("DB needs to be paused for autolog configuration", Messages(session));
         Assert.Equal(SessionResult.Incomplete, session.Log.Result);
     }

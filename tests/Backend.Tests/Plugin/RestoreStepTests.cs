@@ -56,6 +56,21 @@ public class RestoreStepTests
     }
 
     [Fact]
+    public async Task UnmanagedRestoreResolvesRelativeVolumesUnderARootDirectoryNamedWithOk()
+    {
+        using var standIn = new StandIn();
+        standIn.State.RootDirectory = Path.Combine(standIn.Root, "BOOKS");
+        standIn.State.Volumes = [new() { Number = 1, Size = 1000, Path = "DISKD0001" }];
+        var file = Path.Combine(standIn.Root, "metadata.json");
+        File.WriteAllText(file, Metadata(standIn.Database, false, new DbmStateVolume(1, Path.Combine(standIn.State.RootDirectory, "DISKD0001"))));
+
+        await Handle(standIn.Container(), new UnmanagedRestoreCommand { SessionId = Id, MetadataPath = file });
+
+        Assert.DoesNotContain("command util_connect", standIn.SentCommands());
+        Assert.True(standIn.State.Dropped);
+    }
+
+    [Fact]
     public async Task UnmanagedRestoreWithOtherVolumesDropsAndAddsThem()
     {
         using var standIn = new StandIn();

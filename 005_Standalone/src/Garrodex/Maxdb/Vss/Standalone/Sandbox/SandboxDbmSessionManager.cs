@@ -37,7 +37,7 @@ namespace Garrodex.Maxdb.Vss.Standalone.Sandbox
                     result = $"load systemcopy records from '{sandboxOutput}' NOLOGBACKUPDIR";
                         break;
                 case "Util_GetParam RecoverFile":
-                    result = $"load systemcopy records from \'{sandboxInput.FullName}";
+                    result = $"load systemcopy records from \'{sandboxInput.FullName}\'";
                     break;
                 case "medium_ProgressInfo":
                     // Delays imitate slow progress queries. Cancelling the token ends them with
