@@ -92,13 +92,14 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
                 }
 
                 _lastResult = vsslogentries;
+                _lastKey = sessionKey;
                 return vsslogentries.ToArray();
             }
             catch (Exception)
             {
-                // On a read or parse failure, the last successful list is returned so the display
-                // does not go empty.
-                return _lastResult.ToArray();
+                // On a read or parse failure, the last successful list of the same session is
+                // returned so the display does not go empty.
+                return sessionKey == _lastKey ? _lastResult.ToArray() : new LogEntry[0];
             }
 
         }
@@ -117,6 +118,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
         }
 
         private List<LogEntry> _lastResult = new List<LogEntry>();
+        private SessionKey _lastKey;
     }
 
     public static class SessionPathHelper

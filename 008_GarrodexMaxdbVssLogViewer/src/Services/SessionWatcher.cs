@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -10,7 +11,8 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
     {
         private readonly IMessenger _messenger;
 
-        private readonly HashSet<SessionKey> _watchedSessions = new HashSet<SessionKey>();
+        // Read by the watchers' events on pool threads while the UI thread adds and removes.
+        private readonly ConcurrentDictionary<SessionKey, bool> _watchedSessions = new ConcurrentDictionary<SessionKey, bool>();
         private readonly Dictionary<string, FileSystemWatcher> _watchers = new Dictionary<string, FileSystemWatcher>();
 
         public SessionWatcher(IMessenger messenger)
@@ -20,7 +22,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
 
         public void WatchSession(SessionKey sessionKey)
         {
-            _watchedSessions.Add(sessionKey);
+            _watchedSessions.TryAdd(sessionKey, true);
 
             WatchDatabase(sessionKey.DatabaseName);
         }
@@ -75,7 +77,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
 
                 // A separate notification goes out only for sessions registered through
                 // WatchSession.
-                if (_watchedSessions.Contains(sessionKey))
+                if (_watchedSessions.ContainsKey(sessionKey))
                 {
                     _messenger.Send(new NotificationMessage<SessionChangeEvent>(changeEvent, "WatchedSessionChanged"));
                 }
@@ -84,11 +86,11 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
 
         public void StopWatchingSession(SessionKey sessionKey)
         {
-            _watchedSessions.Remove(sessionKey);
+            _watchedSessions.TryRemove(sessionKey, out _);
 
             // The database watcher is released only when no other watched session still belongs to
             // that database.
-            if (_watchedSessions.All(x => x.DatabaseName != sessionKey.DatabaseName))
+            if (_watchedSessions.Keys.All(x => x.DatabaseName != sessionKey.DatabaseName))
             {
                 StopWatchingDatabase(sessionKey.DatabaseName);
             }
