@@ -57,8 +57,17 @@ internal partial class DbAdminSessionPool<TSession>: IDbmSessionPool, IDisposabl
         // with a size of 4, a fifth concurrent return sees 5 and is refused.
         if (Interlocked.Increment(ref _count) <= _maxSize)
         {
-            await session.CancelAsync()
-                .ConfigureAwait(false); 
+            try
+            {
+                await session.CancelAsync()
+                    .ConfigureAwait(false);
+            }
+            catch
+            {
+                // A session that cannot be cancelled is not kept, and its reserved slot is freed.
+                Interlocked.Decrement(ref _count);
+                throw;
+            }
             _pool.Enqueue(session);
             return true;
 
