@@ -209,13 +209,15 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
             if (_challenge is not { } challenge || words.Length < 2)
                 return LogonFailed("no challenge");
             _challenge = null;
-            var password = _state.Password.ToUpperInvariant();
-            var sha = challenge.Method == "SCRAMSHA256";
+            var text = _state.Password.ToUpperInvariant();
             // SCRAMMD5 takes a password beyond Latin-1 as big-endian UTF-16, the others always as UTF-8.
+            var password = challenge.Method == "SCRAMMD5" && text.Any(c => c > 0xFF)
+                ? Encoding.BigEndianUnicode.GetBytes(text)
+                : Encoding.UTF8.GetBytes(text);
+            var sha = challenge.Method == "SCRAMSHA256";
             var expected = challenge.Method == "SCRAMMD5"
-                ? Proof(false, challenge.Salts[0], (password.All(c => c <= 0xFF) ? Encoding.UTF8 : Encoding.BigEndianUnicode).GetBytes(password),
-                    challenge.Client, challenge.Server)
-                : Record(challenge.Salts.Select(salt => Proof(sha, salt, Encoding.UTF8.GetBytes(password), challenge.Client, challenge.Server)).ToArray());
+                ? Proof(false, challenge.Salts[0], password, challenge.Client, challenge.Server)
+                : Record(challenge.Salts.Select(salt => Proof(sha, salt, password, challenge.Client, challenge.Server)).ToArray());
             byte[] proof;
             try
             {
