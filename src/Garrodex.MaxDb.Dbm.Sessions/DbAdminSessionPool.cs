@@ -33,16 +33,14 @@ internal partial class DbAdminSessionPool<TSession>: IDbmSessionPool, IDisposabl
         }
 
         // An empty pool creates a session that is not counted until returned.
-        var session = await _activator()
+        return await _activator()
                         .ConfigureAwait(false);
-
-        return session;
 
     }
     
     async Task<IDbAdminSession> IDbmSessionPool.RentAsync()
     {
-        return (IDbAdminSession) await RentAsync().ConfigureAwait(false);
+        return await RentAsync().ConfigureAwait(false);
     }
 
     Task<bool> IDbmSessionPool.ReturnAsync(IDbAdminSession session)

@@ -14,7 +14,7 @@ namespace Garrodex.MaxDb.Dbm
         int GetFourBytesInteger(int offset);
         IByteArrayData GetPointer(int offset);
         string GetString(int offset, int length);
-        string GetString(int offset1, int offset2, int offset3);
+        string GetString(int offset, int length, int encoding);
         byte[] GetStrippedBytes(int offset, int length);
         string GetStrippedString(int offset, int length);
         string GetStrippedUnicodeString(int offset, int length);
@@ -23,7 +23,7 @@ namespace Garrodex.MaxDb.Dbm
         /// passwords.
         /// </summary>
         char GetBigUnicodeChar(int offset);
-        char[] GetBigUnicode(int bytes, int length);
+        char[] GetBigUnicode(int offset, int length);
         /// <summary>
         /// Moves the base position, which presumably shifts later offsets.
         /// </summary>

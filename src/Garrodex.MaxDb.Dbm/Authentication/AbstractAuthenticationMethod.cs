@@ -8,8 +8,8 @@ namespace Garrodex.MaxDb.Dbm.Authentication
 
         public abstract byte[] GetInitialData();
 
-        public abstract byte[] Evaluate(DataRecordRow paramDataPartVariable);
+        public abstract byte[] Evaluate(DataRecordRow challenge);
 
-        public abstract byte[] GetFinalData(string paramString, bool paramBoolean);
+        public abstract byte[] GetFinalData(string password, bool isUnicode);
     }
 }

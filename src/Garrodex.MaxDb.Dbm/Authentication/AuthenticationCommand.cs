@@ -4,7 +4,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication;
 /// Passing null keeps the other command's text and shares its result.
 /// </summary>
 public class AuthenticationCommand(DbmCommand otherCommand, string logonData)
-    : DbmCommand(otherCommand, (string)null!)
+    : DbmCommand(otherCommand, null)
 {
     public string LogonData { get; } = logonData;
 }

@@ -123,10 +123,10 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                 Buffer.BlockCopy(methodHeader, 0, evalBytes, 0, methodHeader.Length);
                 Buffer.BlockCopy(reply_buf, 0, evalBytes, methodHeader.Length, reply_buf.Length);
 
-                var paramDataPartVariable = new DataRecordRow(new ByteArrayData(evalBytes));
-                paramDataPartVariable.NextField();
+                var challengeRecord = new DataRecordRow(new ByteArrayData(evalBytes));
+                challengeRecord.NextField();
 
-                authFinalData = authMethod?.Evaluate(paramDataPartVariable);
+                authFinalData = authMethod?.Evaluate(challengeRecord);
 
                 if (authFinalData == null)
                     continue;
@@ -149,13 +149,13 @@ namespace Garrodex.MaxDb.Dbm.Authentication
             var ctx = new SocketContext(_context) {NoCompression = true};
             var command = new DbmCommand(cmdString);
             await _commandHandler.HandleCommandAsync(command, ctx, cancellationToken).ConfigureAwait(false);
-            return (string)command.Result;
+            return command.Result;
         }
 
         private static string GetFinalDbmConnectCmd(string password, AbstractAuthenticationMethod authenticationMethod)
         {
-            var isAscii = !BaseAuthenticationHandler.isIso8859_1(password);
-            return "USER_RESPONSE " + authenticationMethod?.MethodName + " " + authenticationMethod?.GetFinalData(password, isAscii).HexToString().ToUpperInvariant();
+            var isUnicode = !BaseAuthenticationHandler.isIso8859_1(password);
+            return "USER_RESPONSE " + authenticationMethod?.MethodName + " " + authenticationMethod?.GetFinalData(password, isUnicode).HexToString().ToUpperInvariant();
         }
     }
 }

@@ -69,9 +69,9 @@ namespace Garrodex.MaxDb.Dbm.Authentication
 
         public static IEnumerable<AbstractAuthenticationMethod> DefaultAuthMethods =>
         [
-            new ScrammSha256Authentication(),
-            new ScrammMd5Authentication(),
-            new ScrammMd5AuthenticationV1()
+            new ScramSha256Authentication(),
+            new ScramMd5Authentication(),
+            new ScramMd5AuthenticationV1()
         ];
 
         public DefaultAuthenticationHandler()
@@ -105,7 +105,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication
         {
             // Fallback authentication
             // Expecting answer from server like this : OK SCRAMMD5 2C8F62F968A078A7611E339D36F3B3F8
-            var authentication = new ScrammMd5Authentication();
+            var authentication = new ScramMd5Authentication();
 
             var (username, password) = SplitUserPassword(command.LogonData);
 
@@ -164,7 +164,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication
             var ctx = new SocketContext(context) {NoCompression = true};
             var command = new DbmCommand(authCommand, cmdString);
             await commandHandler.HandleCommandAsync(command, ctx, cancellationToken).ConfigureAwait(false);
-            return (string)command.Result;
+            return command.Result;
         }
     }
 
@@ -205,25 +205,25 @@ namespace Garrodex.MaxDb.Dbm.Authentication
         }
     }
 
-    internal abstract class ScrammBase
+    internal abstract class ScramBase
     {
         protected abstract System.Security.Cryptography.HashAlgorithm CreateHashAlgorithm();
 
         protected abstract System.Security.Cryptography.HMAC CreateHMAC(byte[] key);
 
         /// <summary>
-        /// Computes the client proof from salt, password, client key and server key
+        /// Computes the client proof from salt, password, client challenge and server challenge
         /// </summary>
-        public byte[] GetClientProof(byte[] salt, byte[] password, byte[] clientkey, byte[] serverkey)
+        public byte[] GetClientProof(byte[] salt, byte[] password, byte[] clientChallenge, byte[] serverChallenge)
         {
-            var md5 = CreateHashAlgorithm();
+            var hash = CreateHashAlgorithm();
             var token = CreateHMAC(password).ComputeHash(salt);
-            var tokenhash = md5.ComputeHash(token);
-            var serverkeyhash = md5.ComputeHash(tokenhash);
-            var buf = new byte[salt.Length + serverkey.Length + clientkey.Length];
+            var tokenhash = hash.ComputeHash(token);
+            var serverkeyhash = hash.ComputeHash(tokenhash);
+            var buf = new byte[salt.Length + serverChallenge.Length + clientChallenge.Length];
             Buffer.BlockCopy(salt, 0, buf, 0, salt.Length);
-            Buffer.BlockCopy(serverkey, 0, buf, salt.Length, serverkey.Length);
-            Buffer.BlockCopy(clientkey, 0, buf, salt.Length + serverkey.Length, clientkey.Length);
+            Buffer.BlockCopy(serverChallenge, 0, buf, salt.Length, serverChallenge.Length);
+            Buffer.BlockCopy(clientChallenge, 0, buf, salt.Length + serverChallenge.Length, clientChallenge.Length);
             var clientproof = CreateHMAC(serverkeyhash).ComputeHash(buf);
             var result = new byte[clientproof.Length];
             for (var j = clientproof.Length - 1; j >= 0; j--)
@@ -237,7 +237,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication
     /// <summary>
     /// MD5 based variant of the SCRAM client proof
     /// </summary>
-    internal class ScramMD5 : ScrammBase
+    internal class ScramMD5 : ScramBase
     {
         protected override System.Security.Cryptography.HashAlgorithm CreateHashAlgorithm()
         {

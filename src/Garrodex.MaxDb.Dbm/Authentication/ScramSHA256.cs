@@ -3,9 +3,9 @@ using System.Security.Cryptography;
 namespace Garrodex.MaxDb.Dbm.Authentication
 {
     /// <summary>
-    /// Supplies the SHA-256 hash and HMAC for the shared SCRAM computation in ScrammBase.
+    /// Supplies the SHA-256 hash and HMAC for the shared SCRAM computation in ScramBase.
     /// </summary>
-    internal class ScramSHA256 : ScrammBase
+    internal class ScramSHA256 : ScramBase
     {
         protected override HashAlgorithm CreateHashAlgorithm()
         {

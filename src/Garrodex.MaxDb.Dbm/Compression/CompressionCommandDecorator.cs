@@ -53,11 +53,11 @@ internal class CompressionCommandDecorator: IAsyncCommandWithContextHandler<DbmC
         strCmd = connection.CompressionPrefix + strCmd;
         var reqBuf = connection.GetRequestPacket();
 
-        int intkey;
+        int requestLength;
         if (connection.AsciiCommunication)
         {
             // ALIGN8 macro
-            intkey = strCmd.Length + 8 - 1 & ~(8 - 1);
+            requestLength = strCmd.Length + 8 - 1 & ~(8 - 1);
             // The length above counts characters, which matches the bytes only for single-byte
             // text.
             reqBuf.AddString(strCmd, 0);
@@ -88,11 +88,11 @@ internal class CompressionCommandDecorator: IAsyncCommandWithContextHandler<DbmC
             }
 
             // ALIGN8 macro
-            intkey = buffer.Length + 8 - 1 & ~(8 - 1);
+            requestLength = buffer.Length + 8 - 1 & ~(8 - 1);
             reqBuf.AddBytes(buffer, 0);
         }
 
-        await connection.Request(reqBuf, intkey, cancellationToken).ConfigureAwait(false);
+        await connection.Request(reqBuf, requestLength, cancellationToken).ConfigureAwait(false);
 
         var reply = await connection.Receive(cancellationToken).ConfigureAwait(false);
 

@@ -21,7 +21,7 @@ namespace Garrodex.MaxDb.Dbm.Compression
 
         private DbmException _lastDbmException;
 
-        private RteException _lastCommunicationExceptionException;
+        private RteException _lastRteException;
 
         private string _treatment;
 
@@ -131,7 +131,7 @@ namespace Garrodex.MaxDb.Dbm.Compression
             catch (RteException ex)
             {
                 // Store exception and throw communication exception
-                _lastCommunicationExceptionException = ex;
+                _lastRteException = ex;
                 throw new IOException();
             }
         }
@@ -188,9 +188,9 @@ namespace Garrodex.MaxDb.Dbm.Compression
                 throw _lastDbmException;
             }
 
-            if (_lastCommunicationExceptionException != null)
+            if (_lastRteException != null)
             {
-                throw _lastCommunicationExceptionException;
+                throw _lastRteException;
             }
         }
     }

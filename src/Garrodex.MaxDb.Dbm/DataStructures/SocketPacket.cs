@@ -1,3 +1,5 @@
+using Garrodex.MaxDb.Dbm.SocketConnection;
+
 namespace Garrodex.MaxDb.Dbm.DataStructures;
 
 /// <summary>
@@ -14,13 +16,13 @@ internal class SocketPacket : ByteArrayData
     /// Initializes a new instance of the <see cref="SocketPacket"/> class.
     /// </summary>
     /// <param name="size">The size.</param>
-    public SocketPacket(int size) : base(size + 24)
+    public SocketPacket(int size) : base(size + DbmSocketConnection.HeaderSize)
     {
         // The header view is taken at offset 0 before the base moves, so it keeps covering the
         // first 24 bytes.
         RteHeader = (ByteArrayData)GetPointer(0);
         // From here on, offset 0 is the first payload byte; callers must not write the header
         // through this object.
-        MoveBase(24);
+        MoveBase(DbmSocketConnection.HeaderSize);
     }
 }

@@ -55,7 +55,7 @@ public class DbmClientRulesTests
         var server = RandomNumberGenerator.GetBytes(32);
         var handler = new ScriptedHandler(c => c.StartsWith("USER_GETCHALLENGE")
             ? "SCRAMSHA256 " + Convert.ToHexString(Record(salt1, salt2, server)) : "");
-        var method = new ScrammSha256Authentication();
+        var method = new ScramSha256Authentication();
 
         await new AuthenticationManager(null, handler, [method]).Authenticate("dbadmin", "SECRET", CancellationToken.None);
 

@@ -8,34 +8,52 @@ using Garrodex.MaxDb.Dbm.DataStructures;
 namespace Garrodex.MaxDb.Dbm.Authentication
 {
     /// <summary>
-    /// Same multi-salt layout as the V1 MD5 variant, but with 32-byte SHA-256 proofs and the
-    /// password encoded as UTF-8.
+    /// Variant that accepts any number of salts and sends one MD5 proof per salt, with the password
+    /// always encoded as UTF-8.
     /// </summary>
-    internal class ScrammSha256Authentication : ScrammMd5Authentication
+    internal class ScramMd5AuthenticationV1 : ScramMd5Authentication
     {
+        /// <summary>
+        /// Salts accumulate across ParseServerChallenge and Evaluate calls and are never cleared,
+        /// so reusing an instance adds more proofs.
+        /// </summary>
         private readonly List<byte[]> _salt = new List<byte[]>();
 
+        private static byte[] PreprocessPassword(string pwd)
+        {
+            try
+            {
+                return Encoding.GetEncoding("UTF-8").GetBytes(pwd);
+            }
+            catch (Exception e)
+            {
+                throw new AuthenticationException("Authentication failed, wrong format of server challenge", e);
+            }
+        }
         protected override byte[] GetClientProof(string pass, bool isUnicode)
         {
             try
             {
-                var cd = Encoding.UTF8.GetBytes(pass);
+                var passwordBytes = PreprocessPassword(pass);
 
-                // Per salt: a length byte of 32 plus the 32-byte proof; 2 salts give 2 + 66 = 68
-                // bytes.
-                var outBytes = new byte[2 + (33 * _salt.Count)];
-                var sha256 = new ScramSHA256();
+                // Layout: a zero byte, the salt count, then per salt a length byte of 16 and the
+                // 16-byte proof; 3 salts give 2 + 51 = 53 bytes.
+                var outBytes = new byte[2 + (17 * _salt.Count)];
+                var md5 = new ScramMD5();
 
                 outBytes[0] = 0;
+                // The count is cast to a byte, so more than 255 salts would wrap.
                 outBytes[1] = (byte)_salt.Count;
 
                 for (var i = 0; i < _salt.Count; i++)
                 {
-                    var clientProof = sha256.GetClientProof(_salt[i], cd, GetClientChallenge(), ServerChallenge);
+                    var clientProof = md5.GetClientProof(_salt[i], passwordBytes, GetClientChallenge(), ServerChallenge);
 
-                    outBytes[2 + i * 33] = 32;
+                    outBytes[2 + i * 17] = 16;
 
-                    Buffer.BlockCopy(clientProof, 0, outBytes, 2 + (i + 1) + (i * 32), clientProof.Length);
+                    // The offset 2 + (i + 1) + i*16 equals 2 + i*17 + 1, the byte right after that
+                    // proof's length byte.
+                    Buffer.BlockCopy(clientProof, 0, outBytes, 2 + (i + 1) + (i * 16), clientProof.Length);
                 }
 
                 return outBytes;
@@ -43,17 +61,15 @@ namespace Garrodex.MaxDb.Dbm.Authentication
             }
             catch (Exception e)
             {
-                throw new AuthenticationException("Authentication failed, wrong format of server challenge [" +
-                                                  e.Message + "]", e);
+                throw new AuthenticationException("Authentication failed, wrong format of server challenge", e);
             }
         }
         /// <summary>
-        /// At least two fields; the last one is the server challenge and all earlier ones are
-        /// salts.
+        /// Every field except the last is a salt; the last one is the server challenge, so at least
+        /// two fields are required.
         /// </summary>
         public override void ParseServerChallenge(byte[] vData)
         {
-
             var vr = new DataRecordRow(new ByteArrayData(vData));
 
             if (!vr.NextField())
@@ -68,7 +84,6 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                 throw new AuthenticationException(
                     "Authentication failed, wrong format of server challenge [" + vData.HexToString() + "]");
 
-
             while (true)
             {
 
@@ -81,20 +96,21 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                 }
 
                 _salt.Add(vdata1);
+
             }
+
         }
 
+        /// <summary>
+        /// -1 is returned regardless of what the server sends.
+        /// </summary>
         public override int GetMaxPasswordLength()
         {
             return -1;
         }
 
-        public override string MethodName => "SCRAMSHA256";
+        public override string MethodName => "SCRAMMD5V1";
 
-        /// <summary>
-        /// The current field of vData is itself a record parsed the same way as
-        /// ParseServerChallenge; no reply is produced here.
-        /// </summary>
         public override byte[] Evaluate(DataRecordRow vData)
         {
             var vr = new DataRecordRow(new ByteArrayData(
@@ -116,7 +132,6 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                                                   vData.Raw.GetBytes(0, vData.Size()).HexToString() + "]");
             }
 
-
             while (true)
             {
                 vdata1 = vr.Raw.GetBytes(vr.GetCurrentOffset(), vr.GetCurrentFieldLen());
@@ -124,7 +139,6 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                 if (!vr.NextField())
                 {
                     ServerChallenge = vdata1;
-
                     return null;
                 }
 

@@ -8,52 +8,34 @@ using Garrodex.MaxDb.Dbm.DataStructures;
 namespace Garrodex.MaxDb.Dbm.Authentication
 {
     /// <summary>
-    /// Variant that accepts any number of salts and sends one MD5 proof per salt, with the password
-    /// always encoded as UTF-8.
+    /// Same multi-salt layout as the V1 MD5 variant, but with 32-byte SHA-256 proofs and the
+    /// password encoded as UTF-8.
     /// </summary>
-    internal class ScrammMd5AuthenticationV1 : ScrammMd5Authentication
+    internal class ScramSha256Authentication : ScramMd5Authentication
     {
-        /// <summary>
-        /// Salts accumulate across ParseServerChallenge and Evaluate calls and are never cleared,
-        /// so reusing an instance adds more proofs.
-        /// </summary>
         private readonly List<byte[]> _salt = new List<byte[]>();
 
-        private static byte[] PreprocessPassword(string pwd)
-        {
-            try
-            {
-                return Encoding.GetEncoding("UTF-8").GetBytes(pwd);
-            }
-            catch (Exception e)
-            {
-                throw new AuthenticationException("Authentication failed, wrong format of server challenge", e);
-            }
-        }
         protected override byte[] GetClientProof(string pass, bool isUnicode)
         {
             try
             {
-                var cd = PreprocessPassword(pass);
+                var passwordBytes = Encoding.UTF8.GetBytes(pass);
 
-                // Layout: a zero byte, the salt count, then per salt a length byte of 16 and the
-                // 16-byte proof; 3 salts give 2 + 51 = 53 bytes.
-                var outBytes = new byte[2 + (17 * _salt.Count)];
-                var md5 = new ScramMD5();
+                // Per salt: a length byte of 32 plus the 32-byte proof; 2 salts give 2 + 66 = 68
+                // bytes.
+                var outBytes = new byte[2 + (33 * _salt.Count)];
+                var sha256 = new ScramSHA256();
 
                 outBytes[0] = 0;
-                // The count is cast to a byte, so more than 255 salts would wrap.
                 outBytes[1] = (byte)_salt.Count;
 
                 for (var i = 0; i < _salt.Count; i++)
                 {
-                    var clientProof = md5.GetClientProof(_salt[i], cd, GetClientChallenge(), ServerChallenge);
+                    var clientProof = sha256.GetClientProof(_salt[i], passwordBytes, GetClientChallenge(), ServerChallenge);
 
-                    outBytes[2 + i * 17] = 16;
+                    outBytes[2 + i * 33] = 32;
 
-                    // The offset 2 + (i + 1) + i*16 equals 2 + i*17 + 1, the byte right after that
-                    // proof's length byte.
-                    Buffer.BlockCopy(clientProof, 0, outBytes, 2 + (i + 1) + (i * 16), clientProof.Length);
+                    Buffer.BlockCopy(clientProof, 0, outBytes, 2 + (i + 1) + (i * 32), clientProof.Length);
                 }
 
                 return outBytes;
@@ -61,15 +43,17 @@ namespace Garrodex.MaxDb.Dbm.Authentication
             }
             catch (Exception e)
             {
-                throw new AuthenticationException("Authentication failed, wrong format of server challenge", e);
+                throw new AuthenticationException("Authentication failed, wrong format of server challenge [" +
+                                                  e.Message + "]", e);
             }
         }
         /// <summary>
-        /// Every field except the last is a salt; the last one is the server challenge, so at least
-        /// two fields are required.
+        /// At least two fields; the last one is the server challenge and all earlier ones are
+        /// salts.
         /// </summary>
         public override void ParseServerChallenge(byte[] vData)
         {
+
             var vr = new DataRecordRow(new ByteArrayData(vData));
 
             if (!vr.NextField())
@@ -84,6 +68,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                 throw new AuthenticationException(
                     "Authentication failed, wrong format of server challenge [" + vData.HexToString() + "]");
 
+
             while (true)
             {
 
@@ -96,21 +81,20 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                 }
 
                 _salt.Add(vdata1);
-
             }
-
         }
 
-        /// <summary>
-        /// -1 is returned regardless of what the server sends.
-        /// </summary>
         public override int GetMaxPasswordLength()
         {
             return -1;
         }
 
-        public override string MethodName => "SCRAMMD5V1";
+        public override string MethodName => "SCRAMSHA256";
 
+        /// <summary>
+        /// The current field of vData is itself a record parsed the same way as
+        /// ParseServerChallenge; no reply is produced here.
+        /// </summary>
         public override byte[] Evaluate(DataRecordRow vData)
         {
             var vr = new DataRecordRow(new ByteArrayData(
@@ -132,6 +116,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                                                   vData.Raw.GetBytes(0, vData.Size()).HexToString() + "]");
             }
 
+
             while (true)
             {
                 vdata1 = vr.Raw.GetBytes(vr.GetCurrentOffset(), vr.GetCurrentFieldLen());
@@ -139,6 +124,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                 if (!vr.NextField())
                 {
                     ServerChallenge = vdata1;
+
                     return null;
                 }
 

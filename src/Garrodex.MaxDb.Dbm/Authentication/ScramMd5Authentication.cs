@@ -10,7 +10,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication
     /// SCRAM-MD5 login step: sends a client challenge first, then reads one salt and the server
     /// challenge, and answers with a single MD5 proof.
     /// </summary>
-    internal class ScrammMd5Authentication : AbstractAuthenticationMethod
+    internal class ScramMd5Authentication : AbstractAuthenticationMethod
     {
         private byte[] _salt1;
         protected byte[] ServerChallenge;
@@ -30,7 +30,7 @@ namespace Garrodex.MaxDb.Dbm.Authentication
 
             // Up to 10 attempts; each failure clears the cached array so a partly filled challenge
             // is never returned.
-            var ctry = 10;
+            var attemptsLeft = 10;
             while (true)
             {
                 try
@@ -47,8 +47,8 @@ namespace Garrodex.MaxDb.Dbm.Authentication
                 catch (Exception e)
                 {
                     _clientChallenge = null;
-                    ctry--;
-                    if (ctry <= 0)
+                    attemptsLeft--;
+                    if (attemptsLeft <= 0)
                     {
                         throw new AuthenticationException(
                             "Error getting secure random bytes [" + e.Message + "].", e);
@@ -65,11 +65,11 @@ namespace Garrodex.MaxDb.Dbm.Authentication
             if (!isUnicode)
                 return Encoding.Default.GetBytes(pwd);
 
-            var bad = new ByteArrayData(pwd.Length * 2);
+            var passwordBytes = new ByteArrayData(pwd.Length * 2);
 
-            bad.AddBigUnicode(pwd.ToCharArray(), 0, pwd.Length*2);
+            passwordBytes.AddBigUnicode(pwd.ToCharArray(), 0, pwd.Length*2);
 
-            return bad.GetBytes(0, bad.Size());
+            return passwordBytes.GetBytes(0, passwordBytes.Size());
         }
         /// <summary>
         /// Any failure while hashing is reported as a malformed server challenge, since a missing
@@ -79,10 +79,10 @@ namespace Garrodex.MaxDb.Dbm.Authentication
         {
             try
             {
-                var cd = PreprocessPassword(pass, isUnicode);
+                var passwordBytes = PreprocessPassword(pass, isUnicode);
 
                 var md5 = new ScramMD5();
-                return md5.GetClientProof(_salt1, cd, GetClientChallenge(), ServerChallenge);
+                return md5.GetClientProof(_salt1, passwordBytes, GetClientChallenge(), ServerChallenge);
             }
             catch (Exception e)
             {
