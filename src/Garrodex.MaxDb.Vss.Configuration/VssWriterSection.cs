@@ -62,7 +62,7 @@ namespace Garrodex.MaxDb.Vss.Configuration
         /// <summary>
         /// Configuration property session log settings.
         /// </summary>
-        public const string PropertSessionLogSettings = "sessionLogging";
+        public const string PropertySessionLogSettings = "sessionLogging";
 
         /// <summary>
         /// VSS writer mode.
@@ -179,14 +179,13 @@ namespace Garrodex.MaxDb.Vss.Configuration
         }
 
         /// <summary>
-        /// Bound to the "sessionLogging" element; the constant name is misspelt but only its string
-        /// value matters to the file.
+        /// Bound to the "sessionLogging" element.
         /// </summary>
-        [ConfigurationProperty(PropertSessionLogSettings)]
+        [ConfigurationProperty(PropertySessionLogSettings)]
         public SessionLogSettings SessionLogSettings
         {
-            get => (SessionLogSettings)this[PropertSessionLogSettings];
-            set => this[PropertSessionLogSettings] = value;
+            get => (SessionLogSettings)this[PropertySessionLogSettings];
+            set => this[PropertySessionLogSettings] = value;
         }
 
         /// <summary>

@@ -48,12 +48,12 @@ internal static class CngInterop
         [System.Runtime.InteropServices.In] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string pszProviderName,
         uint dwFlags);
 
-    public static void ThrowOnError(uint a)
+    public static void ThrowOnError(uint status)
 {
     // Any non-zero status, including informational ones, is treated as failure; the exception
     // message holds only the decimal status value.
-    if (a != 0)
-        throw new InvalidOperationException((a).ToString());
+    if (status != 0)
+        throw new InvalidOperationException(status.ToString());
 }
 
 

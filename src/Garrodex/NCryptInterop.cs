@@ -26,8 +26,7 @@ internal static class NCryptInterop
         // numeric value as the message.
         if (status != 0)
         {
-            var code = status;
-            throw new InvalidOperationException(code.ToString());
+            throw new InvalidOperationException(status.ToString());
         }
     }
 

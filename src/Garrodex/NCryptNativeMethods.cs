@@ -23,9 +23,7 @@ internal static class NCryptNativeMethods {
     /// </summary>
     public static void ThrowOnError(uint status) {
         if (status != 0) {
-            var code = status;
-
-            throw new InvalidOperationException(code.ToString());
+            throw new InvalidOperationException(status.ToString());
         }
     }
 

@@ -90,8 +90,7 @@ internal static class NCryptNative
 	{
 		if (status != 0)
 		{
-			uint hResult = status;
-			throw new InvalidOperationException(hResult.ToString());
+			throw new InvalidOperationException(status.ToString());
 		}
 	}
 }

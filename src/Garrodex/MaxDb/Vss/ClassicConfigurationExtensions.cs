@@ -31,7 +31,7 @@ public static class ClassicConfigurationExtensions
         foreach (PropertyInformation property in element.ElementInformation.Properties)
         {
             // WriterConfigurationBase.BuildSettings reads the session log settings from "sessionLog".
-            var key = prefix + ":" + (property.Name == VssWriterSection.PropertSessionLogSettings ? "sessionLog" : property.Name);
+            var key = prefix + ":" + (property.Name == VssWriterSection.PropertySessionLogSettings ? "sessionLog" : property.Name);
             if (property.Value is ConfigurationElement child)
                 AddValues(child, key, values);
             else if (property.ValueOrigin == PropertyValueOrigin.SetHere)

@@ -7,18 +7,18 @@ namespace Garrodex.MaxDb.Vss
     /// </summary>
     [WriterCommand(WriterCommands.PrepareForSnapshot)]
 
-    public class PrepareSnapshotCommand: SessionCommand, IVvsBackupCommand
+    public class PrepareSnapshotCommand: SessionCommand, IVssBackupCommand
     {
     }
 
     [WriterCommand(WriterCommands.PrepareForBackup)]
-    public class PrepareBackupCommand : BackupMetadataCommand, IVvsBackupCommand
+    public class PrepareBackupCommand : BackupMetadataCommand, IVssBackupCommand
     {
     }
 
 
     [WriterCommand(WriterCommands.PostSnapshot)]
-    public class PostSnapshotCommand : BackupMetadataCommand, IVvsBackupCommand
+    public class PostSnapshotCommand : BackupMetadataCommand, IVssBackupCommand
     {
     }
 }

@@ -23,7 +23,7 @@ public class BackupMetadataCommand : SessionCommand
 /// <summary>
 ///     Marks the commands that drive a VSS backup.
 /// </summary>
-public interface IVvsBackupCommand
+public interface IVssBackupCommand
 {
 }
 

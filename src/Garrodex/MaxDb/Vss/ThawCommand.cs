@@ -9,6 +9,6 @@ namespace Garrodex.MaxDb.Vss;
 ///     Thaws the writer after a snapshot backup.
 /// </summary>
 [WriterCommand(WriterCommands.Thaw)]
-public class ThawCommand : SessionCommand, IVvsBackupCommand
+public class ThawCommand : SessionCommand, IVssBackupCommand
 {
 }

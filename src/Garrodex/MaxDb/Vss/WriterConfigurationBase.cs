@@ -96,9 +96,8 @@ namespace Garrodex.MaxDb.Vss
 
         protected string GetConfigSetPath(ConfigSet configSet)
         {
-            var configSetPath = Path.GetDirectoryName(fileSystemService.GetApplicationPath(MaxBackApp.common));
-
-            return Path.Combine(configSetPath!, $"dbm.vsswriter.{configSet}.json");
+            return Path.Combine(Path.GetDirectoryName(fileSystemService.GetApplicationPath(MaxBackApp.common))!,
+                $"dbm.vsswriter.{configSet}.json");
         }
 
         /// <summary>

@@ -34,10 +34,8 @@ namespace Garrodex.MaxDb.Vss.OSVersion
         {
             // The providers must be assigned before InitOsVersionInfo runs, because it reads
             // WinApis.
-            Win32ApiProvider win32ApiProvider = new Win32ApiProvider();
-            IEnvironment environmentProxy = new EnvironmentProvider();
-            WinApis = win32ApiProvider;
-            EnvMethods = environmentProxy;
+            WinApis = new Win32ApiProvider();
+            EnvMethods = new EnvironmentProvider();
             InitOsVersionInfo();
         }
 

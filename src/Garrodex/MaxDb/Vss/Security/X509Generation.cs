@@ -66,8 +66,7 @@ namespace Garrodex.MaxDb.Vss.Security
             {
                 // RSACng keeps its own handle to the key, so the CngKey passed in can be disposed
                 // here.
-                var rsa = new RSACng(cngKey);
-                return rsa;
+                return new RSACng(cngKey);
             }
             finally
             {
