@@ -21,16 +21,3 @@ internal sealed partial class DatabaseBackupSession : IAsyncDisposable
         return ValueTask.CompletedTask;
     }
 }
-
-namespace Garrodex.Maxdb.Vss.Standalone.Handlers.Backup.Snapshots
-{
-    /// <summary>
-    /// The snapshot backup is not in the state the requested step needs.
-    /// </summary>
-    public class InvalidBackupStateException(string message) : InvalidOperationException(message);
-
-    /// <summary>
-    /// The database is not in a state that allows a snapshot backup.
-    /// </summary>
-    public class InvalidDbStateException(string message) : InvalidOperationException(message);
-}

@@ -10,22 +10,22 @@ using Garrodex.Maxdb.Vss.Standalone.Handlers.Backup.Snapshots;
 internal sealed partial class DatabaseBackupSession : IDisposable
 {
     private readonly BackupSettings settings;
-    private readonly string databaseName;
+    private readonly string mediaName;
     private IDbAdminSession session;
 
     /// <summary>
     /// Whitespace-only names are rejected along with null and empty, since the name is spliced into
     /// every command.
     /// </summary>
-    public DatabaseBackupSession(BackupSettings settings, string databaseName)
+    public DatabaseBackupSession(BackupSettings settings, string mediaName)
     {
-        if (string.IsNullOrWhiteSpace(databaseName))
+        if (string.IsNullOrWhiteSpace(mediaName))
         {
-            throw new ArgumentException(ResourceStrings.dp(-953492059) + databaseName + ResourceStrings.dp(-953496244), ResourceStrings.dp(-953492017));
+            throw new ArgumentException(ResourceStrings.dp(-953492059) + mediaName + ResourceStrings.dp(-953496244), ResourceStrings.dp(-953492017));
         }
 
         this.settings = settings ?? throw new ArgumentNullException(ResourceStrings.dp(-953492028));
-        this.databaseName = databaseName;
+        this.mediaName = mediaName;
     }
 
     private Task<IDbAdminSession> OpenSessionAsync() => settings.GetSessionAsync();
@@ -101,7 +101,7 @@ internal sealed partial class DatabaseBackupSession : IDisposable
         await session.SendCommandAsync(ResourceStrings.dp(-953498448))
             .ConfigureAwait(false);
 
-        await session.SendCommandAsync(string.Concat(ResourceStrings.dp(-953498000), databaseName, ResourceStrings.dp(-953492218)))
+        await session.SendCommandAsync(string.Concat(ResourceStrings.dp(-953498000), mediaName, ResourceStrings.dp(-953492218)))
             .ConfigureAwait(false);
     }
 
@@ -114,7 +114,7 @@ internal sealed partial class DatabaseBackupSession : IDisposable
 
         var adminSession = await GetConnectedSessionAsync()
             .ConfigureAwait(false);
-        await adminSession.SendCommandAsync(ResourceStrings.dp(-953492500) + databaseName + ResourceStrings.dp(-953492858) + snapshotName)
+        await adminSession.SendCommandAsync(ResourceStrings.dp(-953492500) + mediaName + ResourceStrings.dp(-953492858) + snapshotName)
             .ConfigureAwait(false);
 
         session.Dispose();
@@ -143,7 +143,7 @@ internal sealed partial class DatabaseBackupSession : IDisposable
         {
             var adminSession = await GetConnectedSessionAsync()
                 .ConfigureAwait(false);
-            await adminSession.SendCommandAsync(string.Concat(ResourceStrings.dp(-953492500), databaseName, ResourceStrings.dp(-953492490)))
+            await adminSession.SendCommandAsync(string.Concat(ResourceStrings.dp(-953492500), mediaName, ResourceStrings.dp(-953492490)))
                 .ConfigureAwait(false);
         }
         catch (DbmException ex) when (ex.ErrorId == ResourceStrings.dp(-953492988))
@@ -166,7 +166,7 @@ internal sealed partial class DatabaseBackupSession : IDisposable
     {
         var adminSession = await GetConnectedSessionAsync()
             .ConfigureAwait(false);
-        await adminSession.SendCommandAsync(string.Format(ResourceStrings.dp(-953492951), databaseName, snapshotId))
+        await adminSession.SendCommandAsync(string.Format(ResourceStrings.dp(-953492951), mediaName, snapshotId))
             .ConfigureAwait(false);
 
         session.Dispose();
@@ -218,7 +218,7 @@ internal sealed partial class DatabaseBackupSession : IDisposable
         {
             await adminSession.SendCommandAsync(ResourceStrings.dp(-953498448))
                 .ConfigureAwait(false);
-            await adminSession.SendCommandAsync(string.Concat(ResourceStrings.dp(-953492207), databaseName, ResourceStrings.dp(-953492165)))
+            await adminSession.SendCommandAsync(string.Concat(ResourceStrings.dp(-953492207), mediaName, ResourceStrings.dp(-953492165)))
                 .ConfigureAwait(false);
         }
 

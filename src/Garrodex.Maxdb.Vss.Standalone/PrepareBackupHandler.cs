@@ -93,9 +93,9 @@ internal sealed class PrepareBackupHandler : IAsyncCommandHandler<PrepareBackupC
                         foreach (var component in command.WriterComponents.Components)
                         {
                             if(component.BackupOptions != null)
-                                foreach (var recoveryOption in component.BackupOptions)
+                                foreach (var backupOption in component.BackupOptions)
                                     log.Debug(
-                                        $"Component option for {component.ComponentName}: {recoveryOption}");
+                                        $"Component option for {component.ComponentName}: {backupOption}");
 
                             log.Debug($"Component status for {component.ComponentName}: {component.BackupSucceeded}");
                         }
@@ -126,16 +126,16 @@ internal sealed class PrepareBackupHandler : IAsyncCommandHandler<PrepareBackupC
                             .Where(e => e != null);
                         // The query is lazy and reads session.LogMedia while this loop removes
                         // from it, so each match is found at the step after the previous removal.
-                        foreach (var log in logsWithOption)
+                        foreach (var logMedium in logsWithOption)
                         {
-                            this.log.Debug($"Log with ignore option <{log.Media}> removed");
-                            session.LogMedia.Remove(log);
+                            this.log.Debug($"Log with ignore option <{logMedium.Media}> removed");
+                            session.LogMedia.Remove(logMedium);
                         }
                     }
                 }
                 finally
                 {
-                    (dbSession as IDisposable)?.Dispose();
+                    dbSession?.Dispose();
                 }
 
                 // The log backup flags are copied only when a log medium remains, so a session

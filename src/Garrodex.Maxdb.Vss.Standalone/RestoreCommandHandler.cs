@@ -35,7 +35,7 @@ internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommand
     /// </summary>
     public async Task HandleAsync(UnmanagedRestoreCommand command)
     {
-        string metaDataCommand = null;
+        string metaDataJson = null;
         var session = _sessionManager.CreateSession(command.SessionId);
         session.Log.SetSubType(Constants.HandlesSubTypeStandardRestore);
         try
@@ -53,7 +53,7 @@ internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommand
                     // the bare root directory.
                     dataPath = (dataPath.StartsWith("OK\n") ? dataPath.Substring(3) : dataPath).Trim();
 
-                    string metaDataFilePath = null;
+                    string metaDataRoot = null;
 
                     using (session.Log.EnterOperation(_log, Constants.OperationGettingMetaData))
                     {
@@ -66,20 +66,20 @@ internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommand
                                 _log.Error("Specified metadata file " + command.MetadataPath + " does not exist.");
                                 return;
                             }
-                            metaDataCommand = File.ReadAllText(command.MetadataPath); 
+                            metaDataJson = File.ReadAllText(command.MetadataPath); 
                             // The file is read and then deleted so a later restore cannot reuse
                             // the same metadata.
                             _fileSystemService.FileDelete(command.MetadataPath);
                      
                             // Only the drive root of the metadata file is kept; it is passed on as
                             // the root used to resolve paths in the metadata.
-                            metaDataFilePath = Path.GetPathRoot(command.MetadataPath);
+                            metaDataRoot = Path.GetPathRoot(command.MetadataPath);
                             _log.Debug($"Restoring metadata from {command.MetadataPath}.");
                             
                         }
                         // Fallback order is the first data volume's metadata file, then the one
                         // left in the database data path.
-                        if (metaDataCommand == null)
+                        if (metaDataJson == null)
                         {
                             var volumes = await PathResolver.GetDataVolumesAsync(dbmSession, dataPath, _log).ConfigureAwait(false);
             
@@ -92,7 +92,7 @@ internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommand
                                 var metaDataCandidate = Path.Combine(Path.GetDirectoryName(firstPath)!, Constants.MetadataFileName);
                                 if (_fileSystemService.FileExists(metaDataCandidate))
                                 {
-                                    metaDataCommand = File.ReadAllText(metaDataCandidate);
+                                    metaDataJson = File.ReadAllText(metaDataCandidate);
                                     _fileSystemService.FileDelete(metaDataCandidate);
                                     _log.Debug("Metadata file found and deleted");
                                 }
@@ -102,10 +102,10 @@ internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommand
                             var oldPath = Path.Combine(_fileSystemService.GetDataPath(_configurationService.DatabaseName), Constants.MetadataFileName);
                             if (_fileSystemService.FileExists(oldPath))
                             {
-                                if (metaDataCommand == null)
+                                if (metaDataJson == null)
                                 {
                                     _log.Debug($"Reusing old metadata file. {oldPath}");
-                                    metaDataCommand = File.ReadAllText(oldPath);
+                                    metaDataJson = File.ReadAllText(oldPath);
                                 }
                                 // The old file is deleted even when newer metadata was already
                                 // found, so it cannot be picked up by a later restore.
@@ -114,15 +114,15 @@ internal sealed class RestoreCommandHandler : VolumeBackupHandler, IAsyncCommand
                         }
                     }
 
-                    if (metaDataCommand != null)
+                    if (metaDataJson != null)
                     {
-                        if (metaDataFilePath != null)
+                        if (metaDataRoot != null)
                         {
-                            _log.Debug($"Fixing relative paths in medata using root {metaDataFilePath} {metaDataFilePath}.");
+                            _log.Debug($"Fixing relative paths in medata using root {metaDataRoot} {metaDataRoot}.");
                         }
 
-                        var metaData = DataVolumesBackupMetaData.FromJson(_log, metaDataCommand,
-                            _fileSystemService, _configurationService, metaDataFilePath);
+                        var metaData = DataVolumesBackupMetaData.FromJson(_log, metaDataJson,
+                            _fileSystemService, _configurationService, metaDataRoot);
 
                         using (session.Log.EnterOperation(_log, Constants.OperationExecutingPreCommand))
                         {

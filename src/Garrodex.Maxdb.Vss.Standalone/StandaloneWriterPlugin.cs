@@ -13,7 +13,7 @@ namespace Garrodex.Maxdb.Vss.Standalone
             // Only the session source differs between modes, so every other registration stays the
             // same.
             if (sandboxMode)
-                container.RegisterSingleton<BackupSettings, SandboxdDbmSessionManager>();
+                container.RegisterSingleton<BackupSettings, SandboxDbmSessionManager>();
             else
 #pragma warning disable 618
                 container.RegisterSingleton<BackupSettings, VssDbAdminSessionFactory>();

@@ -7,7 +7,7 @@ using Common.Logging;
 using Garrodex.MaxDb.Dbm.Sessions;
 using Garrodex.MaxDb.Vss;
 using Garrodex.MaxDb.Vss.Session.Logging;
-using Garrodex.MaxDb.Vss.Vss.Standalone;
+using Garrodex.Maxdb.Vss.Standalone;
 
 internal abstract class VolumeBackupHandler
 {
@@ -115,9 +115,9 @@ internal abstract class VolumeBackupHandler
     /// recorded volume number is not registered, or when a volume with a matching number differs
     /// in path, size or type.
     /// </summary>
-    protected async Task<bool> VolumesMatchAsync(IDbAdminSession adminSession, DataVolumesBackupMetaData metaData, string databaseName)
+    protected async Task<bool> VolumesMatchAsync(IDbAdminSession adminSession, DataVolumesBackupMetaData metaData, string rootPath)
     {
-        var actualVolumes = (await PathResolver.GetDataVolumesAsync(adminSession, databaseName, _log).ConfigureAwait(false)).ToArray();
+        var actualVolumes = (await PathResolver.GetDataVolumesAsync(adminSession, rootPath, _log).ConfigureAwait(false)).ToArray();
 
         if (actualVolumes.Length != metaData.Volumes.Length)
         {
@@ -155,9 +155,9 @@ internal abstract class VolumeBackupHandler
     /// Reads the registered volumes first, then drops any surplus before sending an add volume
     /// command for every recorded volume.
     /// </summary>
-    protected async Task SendVolumeCommandsAsync(IDbAdminSession adminSession, DataVolumesBackupMetaData metaData, string databaseName)
+    protected async Task SendVolumeCommandsAsync(IDbAdminSession adminSession, DataVolumesBackupMetaData metaData, string rootPath)
     {
-        var actualVolumes = (await PathResolver.GetDataVolumesAsync(adminSession, databaseName, _log).ConfigureAwait(false)).ToArray();
+        var actualVolumes = (await PathResolver.GetDataVolumesAsync(adminSession, rootPath, _log).ConfigureAwait(false)).ToArray();
 
         // Dropping only happens when the database has more volumes than were recorded. With equal
         // or fewer, every recorded volume is simply added below.
@@ -168,7 +168,7 @@ internal abstract class VolumeBackupHandler
             // Volume numbers are taken to run 1..n, so any volume numbered above the recorded
             // count is dropped. With 5 registered volumes and 3 recorded, volumes 4 and 5 are
             // dropped.
-            foreach (var volumeToDrop in actualVolumes.Where(vinfo => (long) vinfo.Number > metaData.Volumes.Length))
+            foreach (var volumeToDrop in actualVolumes.Where(vinfo => vinfo.Number > metaData.Volumes.Length))
             {
                 _log.Debug(string.Format("Drop volume {0}.", volumeToDrop.Number));
 
@@ -192,40 +192,40 @@ internal abstract class VolumeBackupHandler
     /// resolved below are given full control, and read access for the recorded SIDs is removed. Any
     /// failure ends as a warning on the operation; this method never throws on its own.
     /// </summary>
-    protected static async Task ApplyVolumeSecurityAsync(IDbAdminSession adminSession, string serviceName, ISessionLog sessionLog, ILog logger, string databaseName, DataVolumesBackupMetaData metaData)
+    protected static async Task ApplyVolumeSecurityAsync(IDbAdminSession adminSession, string serviceName, ISessionLog sessionLog, ILog logger, string rootPath, DataVolumesBackupMetaData metaData)
     {
         using (var operation = sessionLog.EnterOperation(logger, "*--* Checking database security..."))
         {
             try
             {
-                var dataVolumes = (await PathResolver.GetDataVolumesAsync(adminSession, databaseName, logger).ConfigureAwait(false)).ToArray();
+                var dataVolumes = (await PathResolver.GetDataVolumesAsync(adminSession, rootPath, logger).ConfigureAwait(false)).ToArray();
 
                 var searchLogVolume = new System.Management.SelectQuery("Win32_Volume where Name like '" + serviceName + "%'");
-                string logfilename = null;
+                string driveLetter = null;
                 using (var searchForVolume = new System.Management.ManagementObjectSearcher(searchLogVolume))
                 {
                     // If several volumes match the query, the drive letter of the last one
                     // returned is kept.
                     foreach (var item in searchForVolume.Get())
                     {
-                        logfilename = item["DriveLetter"] as string;
+                        driveLetter = item["DriveLetter"] as string;
                     }
                 }
 
                 // No matching volume, or a match without a drive letter, leaves this null. The
                 // throw is caught by the outer handler and becomes a warning.
-                if (logfilename == null)
+                if (driveLetter == null)
                 {
                     throw new Exception("Data volume on path " + serviceName + " was not found, log device is null.");
                 }
 
                 // Strips the \\?\ prefix so only the plain drive text is used and logged.
-                if (logfilename.StartsWith(@"\\?\"))
+                if (driveLetter.StartsWith(@"\\?\"))
                 {
-                    logfilename = logfilename.Replace(@"\\?\", string.Empty);
+                    driveLetter = driveLetter.Replace(@"\\?\", string.Empty);
                 }
 
-                logger.Debug("Found log volume drive letter:" + logfilename + ".");
+                logger.Debug("Found log volume drive letter:" + driveLetter + ".");
 
                 NTAccount sdbOperatorsAccount = null;
                 // An empty or whitespace SID leaves the account null, and every grant or removal
@@ -251,7 +251,7 @@ internal abstract class VolumeBackupHandler
                     logger.Debug("SDB-OPERATORS is unknown on local machine.", ex);
                 }
 
-                var databasefilesFolderSecurity = new FolderSecurity(new NTAccount(logfilename));
+                var databasefilesFolderSecurity = new FolderSecurity(new NTAccount(driveLetter));
 
                 var databaseAdministratorsFolderSecurity = serviceAccount != null ? new FolderSecurity(serviceAccount) : null;
                 var databaseOperatorsFolderSecurity = sdbOperators != null ? new FolderSecurity(sdbOperators) : null;
@@ -307,13 +307,13 @@ internal abstract class VolumeBackupHandler
                             System.Security.AccessControl.FileSystemRights.FullControl))
                         {
                             databasefilesFolderSecurity.AddAccess(folder, System.Security.AccessControl.FileSystemRights.FullControl);
-                            operation.AddInformation("Database files owner group has now full control on " + folderName + " directory, which is " + logfilename + ".");
+                            operation.AddInformation("Database files owner group has now full control on " + folderName + " directory, which is " + driveLetter + ".");
                         }
                     }
                     catch (Exception ex)
                     {
-                        logger.Debug("Database files owner group has not full control on " + folderName + " directory, which is " + logfilename + ".", ex);
-                        operation.AddWarning("Database files owner group has not full control on " + folderName + " directory, which is " + logfilename + ".");
+                        logger.Debug("Database files owner group has not full control on " + folderName + " directory, which is " + driveLetter + ".", ex);
+                        operation.AddWarning("Database files owner group has not full control on " + folderName + " directory, which is " + driveLetter + ".");
                     }
 
                     try
@@ -345,7 +345,7 @@ internal abstract class VolumeBackupHandler
 
                 }
 
-                var fileSecurity = new FileSecurity(new NTAccount(logfilename));
+                var fileSecurity = new FileSecurity(new NTAccount(driveLetter));
                 var databaseAdministratorsFileSecurity = serviceAccount != null ? new FileSecurity(serviceAccount) : null;
                 var databaseOperatorsFileSecurity = sdbOperators != null ? new FileSecurity(sdbOperators) : null;
                 var sdbOperatorsFileSecurity = sdbOperatorsAccount != null ? new FileSecurity(sdbOperatorsAccount) : null;
@@ -393,13 +393,13 @@ internal abstract class VolumeBackupHandler
                             System.Security.AccessControl.FileSystemRights.FullControl))
                         {
                             fileSecurity.AddAccess(file, System.Security.AccessControl.FileSystemRights.FullControl);
-                            operation.AddInformation("Database files owner group has now full control on " + fileName + " file, which is " + logfilename + ".");
+                            operation.AddInformation("Database files owner group has now full control on " + fileName + " file, which is " + driveLetter + ".");
                         }
                     }
                     catch (Exception ex)
                     {
-                        logger.Debug("Database files owner group has not full control on " + fileName + " file, which is " + logfilename + ".", ex);
-                        operation.AddWarning("Database files owner group has not full control on " + fileName + " file, which is " + logfilename + ".");
+                        logger.Debug("Database files owner group has not full control on " + fileName + " file, which is " + driveLetter + ".", ex);
+                        operation.AddWarning("Database files owner group has not full control on " + fileName + " file, which is " + driveLetter + ".");
                     }
 
                     try

@@ -7,7 +7,7 @@ using Garrodex.MaxDb.Dbm.Sessions;
 
 namespace Garrodex.Maxdb.Vss.Standalone.Sandbox
 {
-    public class SandboxdDbAdminSession : IDbAdminSession
+    public class SandboxDbAdminSession : IDbAdminSession
     {
         public void Dispose()
         {
@@ -49,7 +49,7 @@ namespace Garrodex.Maxdb.Vss.Standalone.Sandbox
                     break;
             }
             
-            return await Task.FromResult(result);
+            return result;
         }
         
         public Task CloseAsync()
@@ -82,7 +82,7 @@ namespace Garrodex.Maxdb.Vss.Standalone.Sandbox
 
     }
 
-    public class SandboxdDbmSessionManager : BackupSettings
+    public class SandboxDbmSessionManager : BackupSettings
     {
         public Task<IDbAdminSession> GetSessionAsync()
         {
@@ -92,7 +92,7 @@ namespace Garrodex.Maxdb.Vss.Standalone.Sandbox
         public Task<IDbAdminSession> GetSessionAsync(CancellationToken cancellationToken)
         {
             // Each call creates a new session, so callers share no state.
-            return Task.FromResult((IDbAdminSession)new SandboxdDbAdminSession());
+            return Task.FromResult((IDbAdminSession)new SandboxDbAdminSession());
         }
 
         public bool Enabled => true;

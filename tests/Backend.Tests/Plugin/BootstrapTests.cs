@@ -19,7 +19,7 @@ public class BootstrapTests
                      typeof(PostRestoreCommand), typeof(UnmanagedRestoreCommand), typeof(IdentifyCommand)
                  })
             Assert.NotNull(container.GetInstance(typeof(IAsyncCommandHandler<>).MakeGenericType(command)));
-        Assert.Equal(sandboxMode, container.GetInstance<BackupSettings>() is SandboxdDbmSessionManager);
+        Assert.Equal(sandboxMode, container.GetInstance<BackupSettings>() is SandboxDbmSessionManager);
         Assert.Equal(sandboxMode, container.GetInstance<IAsyncCommandHandler<IdentifyCommand>>() is VssIdentifyCommandHandler);
     }
 

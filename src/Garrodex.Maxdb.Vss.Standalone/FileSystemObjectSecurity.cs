@@ -3,7 +3,7 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
-namespace Garrodex.MaxDb.Vss.Vss.Standalone
+namespace Garrodex.Maxdb.Vss.Standalone
 {
     /// <summary>
     /// Checks, grants and removes an account's Windows access rules on a file system object.
