@@ -36,15 +36,15 @@ public class Credentials
     /// Rebuilds the SecureString from plain settings. A missing password or username becomes an
     /// empty string, and the password is made read-only after it is filled.
     /// </summary>
-    public void ImportUnsecureSettings(UnsecureCredentialsSettings securedSettings)
+    public void ImportUnsecureSettings(UnsecureCredentialsSettings unsecureSettings)
     {
         Password = new SecureString();
-        var password = securedSettings.Password ?? "";
+        var password = unsecureSettings.Password ?? "";
         foreach (var c in password)
         {
             Password.AppendChar(c);
         }
         Password.MakeReadOnly();
-        Username = securedSettings.Username ?? "";
+        Username = unsecureSettings.Username ?? "";
     }
 }

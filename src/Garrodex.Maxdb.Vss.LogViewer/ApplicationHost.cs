@@ -45,19 +45,19 @@ namespace Garrodex.Maxdb.Vss.LogViewer
                         case ApplicationMessageType.Exit:
                             // Both actions go through the dispatcher, so a sender on any thread
                             // can ask for exit or show.
-                            DispatcherHelper.CheckBeginInvokeOnUI((Action)(() =>
+                            DispatcherHelper.CheckBeginInvokeOnUI(() =>
                             {
                                 App.Shutdown();
-                            }));
+                            });
                             break;
                         case ApplicationMessageType.ShowWindow:
-                            DispatcherHelper.CheckBeginInvokeOnUI((Action)(() =>
+                            DispatcherHelper.CheckBeginInvokeOnUI(() =>
                             {
                                 // The window is resolved only once, so a repeated ShowWindow
                                 // reuses it.
                                 if (App.MainWindow == null) App.MainWindow = _container.GetInstance<MainWindow>();
                                 App.MainWindow?.Show();
-                            }));
+                            });
                             break;
                     }
                 });
@@ -76,7 +76,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer
             // was given.
             if (!string.IsNullOrWhiteSpace(arguments.DatabaseName)
                 && !string.IsNullOrWhiteSpace(arguments.LogType)
-                && arguments.SessiondId != Guid.Empty)
+                && arguments.SessionId != Guid.Empty)
             {
                 // Backup stays the default for any value the switch does not match.
                 var logType = MaxDb.Vss.Session.Logging.SessionLogType.Backup;
@@ -90,17 +90,17 @@ namespace Garrodex.Maxdb.Vss.LogViewer
                         break;
                 }
 
-                var sessionModel = new SessionKey(arguments.DatabaseName,
+                var sessionKey = new SessionKey(arguments.DatabaseName,
                     logType,
-                    arguments.SessiondId);
+                    arguments.SessionId);
 
                 var session = _container.GetInstance<ISessionReader>()
-                    .GetSession(sessionModel);
+                    .GetSession(sessionKey);
 
                 // Only a session the reader could load is watched and announced.
                 if (session != null)
                 {
-                    _container.GetInstance<ISessionWatcher>().WatchSession(sessionModel);
+                    _container.GetInstance<ISessionWatcher>().WatchSession(sessionKey);
                     _messenger.Send(new NotificationMessage<SessionLogModel>(session, "CurrentSessionChanged"));
                 }
             }

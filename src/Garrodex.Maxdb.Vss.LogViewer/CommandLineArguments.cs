@@ -12,7 +12,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer
         /// When absent it stays Guid.Empty, and ApplicationHost then opens no session.
         /// </summary>
         [ValueArgument(typeof(Guid), 's', "session--id", Optional = true, Description = "SessionId")]
-        public Guid SessiondId { get; set; }
+        public Guid SessionId { get; set; }
 
         /// <summary>
         /// Backup is used when the option is not given.

@@ -65,8 +65,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer
                 app.DispatcherUnhandledException += App_DispatcherUnhandledException;
 
 
-                var bootStrapper = Activator.CreateInstance<TBootstrapper>();
-                var container = bootStrapper.Bootstrap(false, arguments);
+                var container = Activator.CreateInstance<TBootstrapper>().Bootstrap(false, arguments);
              
                 // The host is attached before Run, because OnStartup calls into it.
                 app.Init(container.GetInstance<ApplicationHost>());

@@ -38,8 +38,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer
         /// </summary>
         public ViewModelLocatorBase()
         {
-            var bootStrapper = System.Activator.CreateInstance<TBootstrapper>();
-            _container = bootStrapper.Bootstrap(ViewModelBase.IsInDesignModeStatic, new CommandLineArguments());
+            _container = System.Activator.CreateInstance<TBootstrapper>().Bootstrap(ViewModelBase.IsInDesignModeStatic, new CommandLineArguments());
 
         }
 

@@ -62,7 +62,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
 
                             // Running operations measure up to now. For example, started 10:00:00
                             // and now 10:00:05 gives 5 seconds.
-                            logEntryModel.Duration = e.Running ? SaveCalcStart(e.Started) : (e.Finisched - e.Started);
+                            logEntryModel.Duration = e.Running ? SafeElapsedSince(e.Started) : (e.Finisched - e.Started);
                             logEntryModel.Running = e.Running;
                             logEntryModel.StartTime = e.Started;
                             // Files older than version 2.0 carry no result that can be used.
@@ -107,13 +107,13 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
         /// <summary>
         /// Clamped to zero when the start lies in the future.
         /// </summary>
-        private TimeSpan SaveCalcStart(DateTime started)
+        private TimeSpan SafeElapsedSince(DateTime started)
         {
-            var utcNow = DateTime.Now;
-            if (utcNow < started)
+            var now = DateTime.Now;
+            if (now < started)
                 return TimeSpan.Zero;
 
-            return utcNow - started;
+            return now - started;
 
         }
 

@@ -45,21 +45,21 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
             {
                 // Any unreadable, malformed or missing file makes this method return null, and
                 // GetSessions drops those entries.
-                var badSessionLogData = JsonConvert.DeserializeObject<SessionLogData>(File.ReadAllText(path), new JsonSerializerSettings());
+                var sessionLogData = JsonConvert.DeserializeObject<SessionLogData>(File.ReadAllText(path), new JsonSerializerSettings());
 
-                var version = new Version(badSessionLogData.Version);
+                var version = new Version(sessionLogData.Version);
 
                 return new SessionLogModel()
                 {
-                    DbName = badSessionLogData.DbName,
-                    EndTime = badSessionLogData.EndTime,
-                    StartTime = badSessionLogData.StartTime,
-                    SessionId = badSessionLogData.SessionId,
-                    SessionLogType = badSessionLogData.LogType,
-                    SubType = badSessionLogData.SubType,
-                    Result = version < new Version(2, 0) ? badSessionLogData.EndTime == DateTime.MinValue ? 0 : SessionResult.Completed
-                                                         : (SessionResult)badSessionLogData.Result,
-                    Duration = badSessionLogData.EndTime == DateTime.MinValue ? this.SaveCalcStart(badSessionLogData.StartTime) : badSessionLogData.EndTime - badSessionLogData.StartTime,
+                    DbName = sessionLogData.DbName,
+                    EndTime = sessionLogData.EndTime,
+                    StartTime = sessionLogData.StartTime,
+                    SessionId = sessionLogData.SessionId,
+                    SessionLogType = sessionLogData.LogType,
+                    SubType = sessionLogData.SubType,
+                    Result = version < new Version(2, 0) ? sessionLogData.EndTime == DateTime.MinValue ? SessionResult.Incomplete : SessionResult.Completed
+                                                         : sessionLogData.Result,
+                    Duration = sessionLogData.EndTime == DateTime.MinValue ? this.SafeElapsedSince(sessionLogData.StartTime) : sessionLogData.EndTime - sessionLogData.StartTime,
                 };
             }
             catch (Exception)
@@ -71,7 +71,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
         /// <summary>
         /// Clamps to zero when the start time lies in the future, for example after a clock change.
         /// </summary>
-        private TimeSpan SaveCalcStart(DateTime started)
+        private TimeSpan SafeElapsedSince(DateTime started)
         {
             var now = DateTime.Now;
 
@@ -81,10 +81,8 @@ namespace Garrodex.Maxdb.Vss.LogViewer.Services
         public string[] GetDatabases()
         {
 
-            var diWatchedDir = new DirectoryInfo(SessionPathHelper.GetDataPath());
-
             // Only folders holding a service.crt file are listed as databases.
-            return diWatchedDir.GetDirectories()
+            return new DirectoryInfo(SessionPathHelper.GetDataPath()).GetDirectories()
                 .Where(databaseDirCandidate => databaseDirCandidate.EnumerateFiles().Any(f => f.Name == "service.crt"))
                 .Select(databaseDirCandidate => databaseDirCandidate.Name).ToArray();
         }

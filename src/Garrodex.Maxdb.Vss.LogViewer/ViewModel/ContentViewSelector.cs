@@ -19,7 +19,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.ViewModel
         {
             // When a database, log type and session id are all given on the command line, only the
             // log entries view is shown.
-            if (!string.IsNullOrWhiteSpace(_arguments.DatabaseName) && !string.IsNullOrWhiteSpace(_arguments.LogType) && _arguments.SessiondId != Guid.Empty)
+            if (!string.IsNullOrWhiteSpace(_arguments.DatabaseName) && !string.IsNullOrWhiteSpace(_arguments.LogType) && _arguments.SessionId != Guid.Empty)
             {
                 Current = _factory.CreateViewModel<LogEntriesViewModel>(); 
             }
@@ -27,9 +27,9 @@ namespace Garrodex.Maxdb.Vss.LogViewer.ViewModel
             {
                 // Otherwise the session list sits above the log entries, and the database list is
                 // placed beside both.
-                var dreamTeam = new VerticalSplitViewModel();
+                var sessionsAndEntries = new VerticalSplitViewModel();
                 
-                dreamTeam.SetViews(
+                sessionsAndEntries.SetViews(
                     new DefaultViewModelAccessor<IViewModel>(_factory.CreateViewModel<SessionListViewModel>()),
                     new DefaultViewModelAccessor<IViewModel>(_factory.CreateViewModel<LogEntriesViewModel>()));
 
@@ -37,7 +37,7 @@ namespace Garrodex.Maxdb.Vss.LogViewer.ViewModel
                 var mainView = new HorizontalSplitViewModel();
                 
                 mainView.SetViews(new DefaultViewModelAccessor<IViewModel>(_factory.CreateViewModel<DatabaseViewModel>()),
-                    new DefaultViewModelAccessor<IViewModel>(dreamTeam));
+                    new DefaultViewModelAccessor<IViewModel>(sessionsAndEntries));
 
                 Current = mainView;
             }
