@@ -20,7 +20,7 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
 
     private readonly TcpListener _listener = new(IPAddress.Loopback, port);
     private readonly CancellationTokenSource _stop = new();
-    private int _references;
+    private int _lastReference;
 
     public DbmState State { get; } = state;
 
@@ -59,7 +59,7 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
                 {
                     try
                     {
-                        await new Connection(this, client.GetStream(), Interlocked.Increment(ref _references)).RunAsync(_stop.Token);
+                        await new Connection(this, client.GetStream(), Interlocked.Increment(ref _lastReference)).RunAsync(_stop.Token);
                     }
                     catch (Exception e) when (e is IOException or SocketException or OperationCanceledException or InvalidDataException)
                     {
@@ -75,7 +75,7 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
         private readonly DbmState _state = server.State;
         private readonly Encoding _encoding = server.State.Encoding == 0 ? Encoding.Latin1 : Encoding.UTF8;
         private readonly Dictionary<string, (string Treatment, Queue<byte[]> Parts)> _replies = new();
-        private int _packetSize = HeaderSize + 512, _replyLength = int.MaxValue, _nextReply;
+        private int _packetSize = HeaderSize + 512, _replyLength = int.MaxValue, _lastReplyId;
         private bool _compression;
         private string _user;
         private (string User, string Method, byte[] Client, byte[][] Salts, byte[] Server)? _challenge;
@@ -150,7 +150,7 @@ public sealed class DbmServer(DbmState state, int port = 7210) : IDisposable
                 treatment = "zlib";
             }
 
-            var id = (++_nextReply).ToString();
+            var id = (++_lastReplyId).ToString();
             _replies[id] = (treatment, new Queue<byte[]>(payload.Chunk(room)));
             return NextPart(id);
         }

@@ -58,8 +58,8 @@ public class DbmState
     public string Execute(string command)
     {
         Log("command " + command);
-        var w = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        string Arg(int i) => i < w.Length ? w[i].ToUpperInvariant() : "";
+        var words = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string Arg(int i) => i < words.Length ? words[i].ToUpperInvariant() : "";
         lock (this)
         {
             switch (Arg(0))
@@ -76,15 +76,15 @@ public class DbmState
                     return Ok(Version);
                 case "MSG" when Arg(1) == "USERDIAG":
                     return Ok(UserDiag());
-                case "MEDIAR_PUT" when w.Length == 4:
-                    MediumParameters[$"{w[1]} {w[2]}"] = w[3];
+                case "MEDIAR_PUT" when words.Length == 4:
+                    MediumParameters[$"{words[1]} {words[2]}"] = words[3];
                     return Ok();
                 case "PAUSE_OFF":
                 case "UTIL_CONNECT":
                 case "UTIL_RELEASE":
                     return Ok();
-                case "AUTOLOG_CONFIG" when Arg(1) == "MEDIA" && w.Length >= 3:
-                    return AutologConfig(w[2]);
+                case "AUTOLOG_CONFIG" when Arg(1) == "MEDIA" && words.Length >= 3:
+                    return AutologConfig(words[2]);
                 case "BACKUP_PREPARE":
                     return Ok(RunDirectory);
                 case "PARAM_GETVOLSALL":
@@ -106,10 +106,10 @@ public class DbmState
                     return Ok();
                 case "UTIL_EXECUTE" when Arg(1) == "CLEAR" && Arg(2) == "CACHE":
                     return Ok();
-                case "UTIL_EXECUTE" when Arg(1) == "ADD" && Arg(2) == "VOLUME" && w.Length >= 7
-                                         && int.TryParse(w[3], out var number) && long.TryParse(w[^1], out var size):
+                case "UTIL_EXECUTE" when Arg(1) == "ADD" && Arg(2) == "VOLUME" && words.Length >= 7
+                                         && int.TryParse(words[3], out var number) && long.TryParse(words[^1], out var size):
                     Volumes.RemoveAll(v => v.Kind == "DATA" && v.Number == number);
-                    Volumes.Add(new Volume { Kind = "DATA", Number = number, Path = string.Join(' ', w[4..^2]), Type = w[^2], Size = size });
+                    Volumes.Add(new Volume { Kind = "DATA", Number = number, Path = string.Join(' ', words[4..^2]), Type = words[^2], Size = size });
                     return Ok();
                 case "UTIL_EXECUTE" when Arg(1) == "DROP" && Arg(2) == "VOLUME" && int.TryParse(Arg(3), out var number):
                     return Volumes.RemoveAll(v => v.Kind == "DATA" && v.Number == number) > 0

@@ -17,17 +17,17 @@ public class RestoreStepTests
     private static Task Handle<T>(Container container, T command) =>
         container.GetInstance<IAsyncCommandHandler<T>>().HandleAsync(command);
 
-    private static string Metadata(string database, bool snapshot, params DbmStateVolume[] volumes) =>
+    private static string Metadata(string database, bool snapshot, params MetadataVolume[] volumes) =>
         JsonSerializer.Serialize(new
         {
             DatabaseName = database, Options = new { SnapshotBackup = snapshot, MediaName = "BACKUP_VSS" },
             Volumes = volumes.Select(v => new { v.Number, v.Path, v.Size, v.Type })
         });
 
-    private record DbmStateVolume(int Number, string Path, long Size = 1000, string Type = "F");
+    private record MetadataVolume(int Number, string Path, long Size = 1000, string Type = "F");
 
-    private static DbmStateVolume[] Volumes(StandIn standIn) =>
-        standIn.State.Volumes.Select(v => new DbmStateVolume(v.Number, v.Path)).ToArray();
+    private static MetadataVolume[] Volumes(StandIn standIn) =>
+        standIn.State.Volumes.Select(v => new MetadataVolume(v.Number, v.Path)).ToArray();
 
     private static SessionLogData SessionFile(StandIn standIn) => JsonSerializer.Deserialize<SessionLogData>(
         File.ReadAllText(Path.Combine(standIn.DataPath, "sessions", "restore", Id + ".json")), SessionLogData.JsonOptions)!;
@@ -62,7 +62,7 @@ public class RestoreStepTests
         standIn.State.RootDirectory = Path.Combine(standIn.Root, "BOOKS");
         standIn.State.Volumes = [new() { Number = 1, Size = 1000, Path = "DISKD0001" }];
         var file = Path.Combine(standIn.Root, "metadata.json");
-        File.WriteAllText(file, Metadata(standIn.Database, false, new DbmStateVolume(1, Path.Combine(standIn.State.RootDirectory, "DISKD0001"))));
+        File.WriteAllText(file, Metadata(standIn.Database, false, new MetadataVolume(1, Path.Combine(standIn.State.RootDirectory, "DISKD0001"))));
 
         await Handle(standIn.Container(), new UnmanagedRestoreCommand { SessionId = Id, MetadataPath = file });
 
@@ -75,7 +75,7 @@ public class RestoreStepTests
     {
         using var standIn = new StandIn();
         var file = Path.Combine(standIn.Root, "metadata.json");
-        File.WriteAllText(file, Metadata(standIn.Database, false, new DbmStateVolume(1, "/restored/DISKD0001", 2000)));
+        File.WriteAllText(file, Metadata(standIn.Database, false, new MetadataVolume(1, "/restored/DISKD0001", 2000)));
 
         await Handle(standIn.Container(), new UnmanagedRestoreCommand { SessionId = Id, MetadataPath = file });
 
@@ -103,7 +103,7 @@ public class RestoreStepTests
         var inVolumeFolder = Path.Combine(Directory.CreateDirectory(Path.GetDirectoryName(standIn.State.Volumes[0].Path)!).FullName, "dbm.vsswriter.metadata.json");
         var inDataPath = Path.Combine(standIn.DataPath, "dbm.vsswriter.metadata.json");
         File.WriteAllText(inVolumeFolder, Metadata(standIn.Database, false, Volumes(standIn)));
-        File.WriteAllText(inDataPath, Metadata(standIn.Database, false, new DbmStateVolume(1, "/old")));
+        File.WriteAllText(inDataPath, Metadata(standIn.Database, false, new MetadataVolume(1, "/old")));
 
         await Handle(standIn.Container(), new UnmanagedRestoreCommand { SessionId = Id });
 
@@ -116,7 +116,7 @@ public class RestoreStepTests
     public async Task VolumesOfAnotherDatabaseAreRenamedAndASnapshotErrorLandsInTheLog()
     {
         using var standIn = new StandIn();
-        var old = new DbmStateVolume(1, Path.Combine(standIn.Root, "OLDDB", "DISKD0001"));
+        var old = new MetadataVolume(1, Path.Combine(standIn.Root, "OLDDB", "DISKD0001"));
         Directory.CreateDirectory(Path.GetDirectoryName(old.Path)!);
         File.WriteAllText(old.Path, "data");
         var file = Path.Combine(standIn.Root, "metadata.json");
@@ -144,7 +144,7 @@ public class RestoreStepTests
     {
         using var standIn = new StandIn();
         (standIn.State.State, standIn.State.Volumes) = ("OFFLINE", []);
-        var metadata = Metadata(standIn.Database, false, new DbmStateVolume(1, "/restored/DISKD0001"));
+        var metadata = Metadata(standIn.Database, false, new MetadataVolume(1, "/restored/DISKD0001"));
 
         await Handle(standIn.Container(), PreRestore(new VssComponent { ComponentName = "DbDataVolumes", BackupMetadata = metadata }));
 

@@ -43,12 +43,12 @@ public class SessionLogTests
         log.Close();
 
         var data = JsonSerializer.Deserialize<SessionLogData>(File.ReadAllText(SessionFile(fs, "backup", id)), SessionLogData.JsonOptions)!;
-        var e = data.Entries.OrderBy(x => x.Sequence).ToArray();
-        Assert.Equal(["outer", "info", "inner", "careful", "failing", "broken", "left open"], e.Select(x => x.Message));
-        Assert.Equal([1, 2, 2, 3, 1, 2, 1], e.Select(x => x.Level));
-        Assert.Equal([null, e[0].Id, e[0].Id, e[2].Id, null, e[4].Id, null], e.Select(x => x.ParentId));
-        Assert.Equal(SessionEventLogEntryType.Warning, Assert.IsType<SessionEventLogEntry>(e[3]).Type);
-        var operations = e.OfType<SessionLogOperationEntry>().ToArray();
+        var entries = data.Entries.OrderBy(x => x.Sequence).ToArray();
+        Assert.Equal(["outer", "info", "inner", "careful", "failing", "broken", "left open"], entries.Select(x => x.Message));
+        Assert.Equal([1, 2, 2, 3, 1, 2, 1], entries.Select(x => x.Level));
+        Assert.Equal([null, entries[0].Id, entries[0].Id, entries[2].Id, null, entries[4].Id, null], entries.Select(x => x.ParentId));
+        Assert.Equal(SessionEventLogEntryType.Warning, Assert.IsType<SessionEventLogEntry>(entries[3]).Type);
+        var operations = entries.OfType<SessionLogOperationEntry>().ToArray();
         Assert.Equal([SessionOperationResult.CompletedWithWarnings, SessionOperationResult.CompletedWithWarnings, SessionOperationResult.Failed],
             operations.Take(3).Select(o => o.Result));
         Assert.True(operations[3].Running);

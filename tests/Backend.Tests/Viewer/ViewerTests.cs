@@ -56,15 +56,15 @@ public sealed class ViewerTests : IDisposable
         log.Close();
         SetVersion(key, version);
 
-        var e = new LogEntryReaderService().GetLogEntries(key);
+        var entries = new LogEntryReaderService().GetLogEntries(key);
 
-        Assert.Equal(["outer", "info", "inner", "careful", "failing", "broken", "left open"], e.Select(x => x.Message));
-        Assert.Equal([1, 2, 2, 3, 1, 2, 1], e.Select(x => x.Level));
-        Assert.Equal([false, true, true, true, false, true, false], e.Select(x => x.HasParent));
-        Assert.Equal([true, false, true, false, true, false, false], e.Select(x => x.HasChild));
+        Assert.Equal(["outer", "info", "inner", "careful", "failing", "broken", "left open"], entries.Select(x => x.Message));
+        Assert.Equal([1, 2, 2, 3, 1, 2, 1], entries.Select(x => x.Level));
+        Assert.Equal([false, true, true, true, false, true, false], entries.Select(x => x.HasParent));
+        Assert.Equal([true, false, true, false, true, false, false], entries.Select(x => x.HasChild));
         Assert.Equal([SessionEventLogEntryType.Information, SessionEventLogEntryType.Warning, SessionEventLogEntryType.Error],
-            e.Where(x => !x.IsOperation).Select(x => x.EntryType));
-        var operations = e.Where(x => x.IsOperation).ToArray();
+            entries.Where(x => !x.IsOperation).Select(x => x.EntryType));
+        var operations = entries.Where(x => x.IsOperation).ToArray();
         Assert.Equal(operationResults, operations.Select(x => x.OperationResult));
         // The operation left open ends with the session: it runs no longer.
         Assert.All(operations, o => Assert.False(o.Running));
