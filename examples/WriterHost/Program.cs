@@ -158,7 +158,7 @@ public static class WriterHost
         return failed ? 1 : 0;
     }
 
-    private static Task Handle<T>(Container container, T command) =>
+    public static Task Handle<T>(Container container, T command) =>
         container.GetInstance<IAsyncCommandHandler<T>>().HandleAsync(command);
 
     /// <summary>

@@ -6,15 +6,14 @@ using Garrodex.MaxDb.Vss.Session.Logging;
 using Garrodex.Vss;
 using SimpleInjector;
 
+using static WriterHost;
+
 namespace Backend.Tests.Plugin;
 
 [Collection(StandIn.Collection)]
 public class BackupStepTests
 {
     private static readonly Guid Id = Guid.NewGuid();
-
-    private static Task Handle<T>(Container container, T command) =>
-        container.GetInstance<IAsyncCommandHandler<T>>().HandleAsync(command);
 
     private static async Task<IVssBackupSession> Prepare(Container container, bool componentMode,
         VssBackupType type = VssBackupType.Full, params VssComponent[] components)

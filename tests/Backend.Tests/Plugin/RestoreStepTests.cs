@@ -7,15 +7,14 @@ using Garrodex.MaxDb.Vss.Session.Logging;
 using Garrodex.Vss;
 using SimpleInjector;
 
+using static WriterHost;
+
 namespace Backend.Tests.Plugin;
 
 [Collection(StandIn.Collection)]
 public class RestoreStepTests
 {
     private static readonly Guid Id = Guid.NewGuid();
-
-    private static Task Handle<T>(Container container, T command) =>
-        container.GetInstance<IAsyncCommandHandler<T>>().HandleAsync(command);
 
     private static string Metadata(string database, bool snapshot, params MetadataVolume[] volumes) =>
         JsonSerializer.Serialize(new
